@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using FubarDev.FtpServer.FileSystem;
+
+namespace EncFS.UnixFileSystem {
+    public class EncFSVolumeToIUnixFileSystem : IUnixFileSystem {
+        internal EncFSVolume Volume { get; set; }
+        public EncFSVolumeToIUnixFileSystem(EncFSVolume volume) {
+            Volume = volume;
+            FileSystemEntryComparer = StringComparer.OrdinalIgnoreCase;
+            Root = new EncFSVolumeToIUnixDirectoryEntry(this, volume.RootDir.Path, true);
+            SupportsAppend = false;
+            SupportsNonEmptyDirectoryDelete = true;
+        }
+
+        public StringComparer FileSystemEntryComparer { get; }
+        public IUnixDirectoryEntry Root { get; }
+        public bool SupportsAppend { get; }
+        public bool SupportsNonEmptyDirectoryDelete { get; }
+
+        public Task<IBackgroundTransfer> AppendAsync(IUnixFileEntry fileEntry, long? startPosition, Stream data, CancellationToken cancellationToken) {
+            throw new NotSupportedException();
+        }
+
+        public Task<IBackgroundTransfer> CreateAsync(IUnixDirectoryEntry targetDirectory, string fileName, Stream data, CancellationToken cancellationToken) {
+            var directory = (EncFSVolumeToIUnixDirectoryEntry)targetDirectory;
+            var path = directory.Info.Path.Append(fileName);
+            EncFSFile file;
+            if (!Volume.PathExists(path)) {
+                file = Volume.CreateFile(directory.Info.Path, fileName);
+            } else {
+                file = Volume.GetFile(path);
+            }
+            using (var stream = file.OpenOutputStream(data.CanSeek ? data.Length : 0)) {
+                data.CopyTo(stream);
+            }
+            return Task.FromResult<IBackgroundTransfer>(null);
+        }
+
+        public Task<IUnixDirectoryEntry> CreateDirectoryAsync(IUnixDirectoryEntry targetDirectory, string directoryName, CancellationToken cancellationToken) {
+            try {
+                var entry = (EncFSVolumeToIUnixDirectoryEntry)targetDirectory;
+                var path = entry.Info.Path.Append(directoryName);
+                Volume.CreateDirectory(path);
+                var dir = Volume.GetFile(path);
+                return Task.FromResult<IUnixDirectoryEntry>(new EncFSVolumeToIUnixDirectoryEntry(this, dir.Path, false));
+            } catch (Exception) {
+                throw;
+            }
+        }
+
+        public Task<IReadOnlyList<IUnixFileSystemEntry>> GetEntriesAsync(IUnixDirectoryEntry directoryEntry, CancellationToken cancellationToken) {
+            var entries = new List<IUnixFileSystemEntry>();
+            var directory = (EncFSVolumeToIUnixDirectoryEntry)directoryEntry;
+            foreach (var file in Volume.ListFilesForPath(directory.Info.Path)) {
+                if (file.IsDirectory) {
+                    IUnixFileSystemEntry dir = new EncFSVolumeToIUnixDirectoryEntry(this, file.Path, false);
+                    entries.Add(dir);
+                } else {
+                    IUnixFileSystemEntry f = new EncFSVolumeToIUnixFileEntry(this, file.Path);
+                    entries.Add(f);
+                }
+            }
+            return Task.FromResult((IReadOnlyList<IUnixFileSystemEntry>)entries);
+        }
+
+        public Task<IUnixFileSystemEntry> GetEntryByNameAsync(IUnixDirectoryEntry directoryEntry, string name, CancellationToken cancellationToken) {
+            var directory = (EncFSVolumeToIUnixDirectoryEntry)directoryEntry;
+            var file = Volume.GetFile(directory.Info.Path.Append(name), false);
+            if (file == null) {
+                return Task.FromResult(default(IUnixFileSystemEntry));
+            }
+            if (file.IsDirectory) {
+                var directoryResult = new EncFSVolumeToIUnixDirectoryEntry(this, file.Path, false);
+                return Task.FromResult<IUnixFileSystemEntry>(directoryResult);
+            }
+            var fileResult = new EncFSVolumeToIUnixFileEntry(this, file.Path);
+            return Task.FromResult<IUnixFileSystemEntry>(fileResult);
+        }
+
+        public async Task<IUnixFileSystemEntry> MoveAsync(IUnixDirectoryEntry parent, IUnixFileSystemEntry source, IUnixDirectoryEntry target, string fileName, CancellationToken cancellationToken) {
+            var parentDir = (EncFSVolumeToIUnixDirectoryEntry)parent;
+            var directoryEntryToMove = (EncFSVolumeToIUnixFileEntry)source;
+            var targetEntry = (EncFSVolumeToIUnixDirectoryEntry)target;
+            var newPath = targetEntry.Info.Path.Append(fileName);
+
+            Volume.MovePath(directoryEntryToMove.Info.Path, newPath);
+            return await GetEntryByNameAsync(target, fileName, new CancellationToken());
+        }
+
+        public Task<Stream> OpenReadAsync(IUnixFileEntry fileEntry, long startPosition, CancellationToken cancellationToken) {
+            var entry = (EncFSVolumeToIUnixFileEntry)fileEntry;
+            return Task.FromResult<Stream>(Volume.OpenInputStreamForPath(entry.Info.Path));
+        }
+
+        public Task<IBackgroundTransfer> ReplaceAsync(IUnixFileEntry fileEntry, Stream data, CancellationToken cancellationToken) {
+            using (var stream = ((EncFSVolumeToIUnixFileEntry)fileEntry).Info.OpenOutputStream(data.CanSeek ? data.Length : 0)) {
+                data.CopyTo(stream);
+            }
+            return Task.FromResult<IBackgroundTransfer>(null);
+        }
+
+        public Task<IUnixFileSystemEntry> SetMacTimeAsync(IUnixFileSystemEntry entry, DateTimeOffset? modify, DateTimeOffset? access, DateTimeOffset? create, CancellationToken cancellationToken) {
+            return Task.FromResult(entry);
+        }
+
+        public Task UnlinkAsync(IUnixFileSystemEntry entry, CancellationToken cancellationToken) {
+            var directoryEntry = entry as EncFSVolumeToIUnixDirectoryEntry;
+            var fileEntry = entry as EncFSVolumeToIUnixFileEntry;
+            if (directoryEntry != null) {
+                var path = directoryEntry.Info.Path;
+                Volume.DeletePath(path, this.SupportsNonEmptyDirectoryDelete);
+            } else if (fileEntry != null) {
+                var path = fileEntry.Info.Path;
+                Volume.DeletePath(path, false);
+            } else { 
+                throw new ApplicationException("Error #98374562398");
+            }
+            return Task.FromResult<Object>(null);
+        }
+
+        public void Dispose() {
+
+        }
+    }
+}

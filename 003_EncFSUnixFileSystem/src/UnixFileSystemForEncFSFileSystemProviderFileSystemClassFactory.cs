@@ -1,0 +1,34 @@
+using System.IO;
+using System.Threading.Tasks;
+
+using FubarDev.FtpServer.FileSystem;
+
+namespace EncFS.UnixFileSystem
+{
+    public class UnixFileSystemForEncFSFileSystemProviderFileSystemClassFactory : IFileSystemClassFactory {
+
+      private readonly string rootPath;
+      private readonly bool useUserIdAsSubFolder;
+      private readonly EncFSVolume volume;
+
+      public UnixFileSystemForEncFSFileSystemProviderFileSystemClassFactory(string rootPath, EncFSVolume volume) : this(rootPath, false, volume) {
+      }
+
+      public UnixFileSystemForEncFSFileSystemProviderFileSystemClassFactory(string rootPath, bool useUserIdAsSubFolder, EncFSVolume volume) {
+          this.rootPath = rootPath;
+          this.useUserIdAsSubFolder = useUserIdAsSubFolder;
+          this.volume = volume;
+      }
+      public bool AllowNonEmptyDirectoryDelete { get; set; }
+      public Task<IUnixFileSystem> Create(string userId, bool isAnonymous) {
+          var path = rootPath;
+          if (useUserIdAsSubFolder) {
+              if (isAnonymous) {
+                  userId = "anonymous";
+              }
+                path = Path.Combine(path, userId);
+          }
+          return Task.FromResult<IUnixFileSystem>(new EncFSVolumeToIUnixFileSystem(volume));
+      }
+    }
+}

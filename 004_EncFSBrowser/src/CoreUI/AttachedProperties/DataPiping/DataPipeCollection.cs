@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EncFSBrowser.CoreUI.AttachedProperties.DataPiping
+{
+    public class DataPipeCollection : FreezableCollection<DataPipe>
+    {
+    }
+}

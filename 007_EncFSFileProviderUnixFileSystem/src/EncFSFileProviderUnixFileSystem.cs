@@ -1,0 +1,365 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EncFS;
+using EncFS.Adapters.Common;
+using FubarDev.FtpServer.FileSystem;
+using EncFS.Annotations;
+using SharpFileSystem;
+
+namespace EncFSFileProvider.UnixFileSystem {
+    public class EncFSFileProviderUnixFileSystem : IEncFSFileProvider, IFilenameEncryptionStrategyProvider, IDisposable {
+        public class ExceptionEventArgs : EventArgs {
+            public readonly Exception Exception;
+
+            public ExceptionEventArgs(Exception ex) {
+                Exception = ex;
+            }
+        }
+
+        public event EventHandler<ExceptionEventArgs> OnException;
+
+        public void ProcessException(Exception ex) {
+            if (OnException != null) {
+                OnException(this, new ExceptionEventArgs(ex));
+            }
+        }
+
+        readonly IUnixFileSystem underlaingFileSystem;
+
+        /// <summary>
+        /// Keyed first by parent path text, with the empty string standing for the root's parent,
+        /// then by the full path text of each child.
+        /// </summary>
+        private Dictionary<string, Dictionary<string, EncFSFileInfoEncFSFileProviderUnixFileSystem>> cache = new Dictionary<string, Dictionary<string, EncFSFileInfoEncFSFileProviderUnixFileSystem>>();
+
+        /// <summary>
+        /// Returns null on a miss, and the caller then has to query the underlying file system. A
+        /// path is looked up both with and without a trailing slash, so "a/b/" finds an entry
+        /// stored as "a/b" and the other way round.
+        /// </summary>
+        private EncFSFileInfoEncFSFileProviderUnixFileSystem FileSystemPathInfoCached(EncFSPath fileSystemPath) {
+            try  {
+                var parent = fileSystemPath.ParentPath == null ? string.Empty : fileSystemPath.ParentPath.ToString();
+                if (cache.ContainsKey(parent)) {
+                    Dictionary<string, EncFSFileInfoEncFSFileProviderUnixFileSystem> parentInfo = cache[parent];
+                    string withSlash;
+                    string withoutSlash;
+                    if (fileSystemPath.ToString().EndsWith("/")) {
+                        withSlash = fileSystemPath.ToString();
+                        withoutSlash = withSlash.Remove(withSlash.ToString().Length - 1, 1);
+
+                    } else {
+                        withoutSlash = fileSystemPath.ToString();
+                        withSlash = withoutSlash + "/";
+                    }
+                    if (parentInfo.ContainsKey(withoutSlash)) {
+                        return parentInfo[withoutSlash];
+                    }
+                    if (parentInfo.ContainsKey(withSlash)) {
+                        return parentInfo[withSlash];
+                    }
+
+                }
+                return null;
+            } catch(Exception ex) {
+                // Observers are told about the failure, and the exception is then rethrown
+                // unchanged.
+                ProcessException(ex);
+                throw;
+            }
+        }
+        /// <summary>
+        /// Passing null clears the stored entry for the path without adding a new one. An existing
+        /// key is removed first so that Add never meets a duplicate.
+        /// </summary>
+        private void FileSystemPathInfoAddToCache(EncFSPath fileSystemPath, EncFSFileInfoEncFSFileProviderUnixFileSystem fileSystemPathInfo) {
+            var parent = fileSystemPath.ParentPath == null ?  string.Empty : fileSystemPath.ParentPath.ToString();
+            if (!cache.ContainsKey(parent)) {
+                cache.Add(parent, new Dictionary<string, EncFSFileInfoEncFSFileProviderUnixFileSystem>());
+            }
+            Dictionary<string, EncFSFileInfoEncFSFileProviderUnixFileSystem> parentInfo = cache[parent];
+            // The key is the exact path text, so "a/b" and "a/b/" are stored as two separate keys,
+            // though the lookup above accepts either.
+            if (parentInfo.ContainsKey(fileSystemPath.ToString())) {
+                parentInfo.Remove(fileSystemPath.ToString());
+            }
+            if (fileSystemPathInfo != null) {
+                parentInfo.Add(fileSystemPath.ToString(), fileSystemPathInfo);
+            }
+        }
+
+        private void FileSystemPathInfoRemoveFromCache(EncFSPath fileSystemPath) {
+            FileSystemPathInfoAddToCache(fileSystemPath, null);
+        }
+
+        public EncFSFileProviderUnixFileSystem(IUnixFileSystem underlaingFileSystem) {
+            this.underlaingFileSystem = underlaingFileSystem;
+        }
+
+        public void Init(EncFSVolume volume) {
+
+        }
+
+        /// <summary>
+        /// Only the four known filename schemes are supported; any other value throws instead of
+        /// falling back to a default.
+        /// </summary>
+        public IFilenameDecryptionStrategy GetFilenameDecryptionStrategy(EncFSVolumeInfo volume, EncFSPath volumePath) {
+            var filenameAlgorithm = volume.Config.FilenameAlgorithm;
+            switch (filenameAlgorithm.KnownFilenameEncryptionAlgorithm) {
+                case EncFSKnownFilenameEncryptionAlgorithm.NullFilenameEncryptionAlgorithm:
+                    return new NullFilenameDecryptionStrategy(volume, volumePath);
+                case EncFSKnownFilenameEncryptionAlgorithm.BlockFilenameEncryptionAlgorithm:
+                    return new BlockFilenameDecryptionStrategy(volume, volumePath);
+                case EncFSKnownFilenameEncryptionAlgorithm.Block32FilenameEncryptionAlgorithm:
+                    return new Block32FilenameDecryptionStrategy(volume, volumePath);
+                case EncFSKnownFilenameEncryptionAlgorithm.StreamFilenameEncryptionAlgorithm:
+                    return new StreamFilenameDecryptionStrategy(volume, volumePath);
+                default:
+                    throw new InvalidOperationException("Not implemented: " + filenameAlgorithm);
+            }
+        }
+
+        public IFilenameEncryptionStrategy GetFilenameEncryptionStrategy(EncFSVolumeInfo volume, EncFSPath volumePath) {
+            var filenameAlgorithm = volume.Config.FilenameAlgorithm;
+            switch (filenameAlgorithm.KnownFilenameEncryptionAlgorithm) {
+                case EncFSKnownFilenameEncryptionAlgorithm.NullFilenameEncryptionAlgorithm:
+                    return new NullFilenameEncryptionStrategy(volume, volumePath);
+                case EncFSKnownFilenameEncryptionAlgorithm.BlockFilenameEncryptionAlgorithm:
+                    return new BlockFilenameEncryptionStrategy(volume, volumePath);
+                case EncFSKnownFilenameEncryptionAlgorithm.Block32FilenameEncryptionAlgorithm:
+                    return new Block32FilenameEncryptionStrategy(volume, volumePath);
+                case EncFSKnownFilenameEncryptionAlgorithm.StreamFilenameEncryptionAlgorithm:
+                    return new StreamFilenameEncryptionStrategy(volume, volumePath);
+                default:
+                    throw new InvalidOperationException("Not implemented:" + filenameAlgorithm);
+            }
+        }
+
+        public string GetFullPath(EncFSPath srcPath) {
+            return FileSystemPath.Root.AppendPath(FileSystemPath.Parse(srcPath.ToString())).Path;
+        }
+
+        /// <summary>
+        /// This checks the local disk at the rooted path, not the underlying virtual file system.
+        /// </summary>
+        public bool IsDirectory(EncFSPath srcPath) {
+            return Directory.Exists(GetFullPath(srcPath));
+        }
+
+        IUnixFileEntry GetFile(EncFSPath path) {
+            var str = GetFullPath(path);
+            return (IUnixFileEntry)underlaingFileSystem.GetEntryByEncFsPath(path);
+        }
+
+        [UsedImplicitly]
+        DirectoryInfo GetDirectory(EncFSPath path) {
+            return new DirectoryInfo(GetFullPath(path));
+        }
+
+        public bool Exists(EncFSPath srcPath) {
+            return underlaingFileSystem.GetEntryByEncFsPath(srcPath) != null;
+        }
+
+        public IEncFSFileInfo GetFileInfo(EncFSPath srcPath) {
+            var cached = FileSystemPathInfoCached(srcPath);
+            if (cached == null) {
+                cached = GetFileInfoForce(srcPath);
+            }
+            return cached;
+        }
+        public EncFSFileInfoEncFSFileProviderUnixFileSystem GetRootFileInfo2() {
+            // The root is built here and never looked up, because it has no parent to search in.
+            // Its time is the local current time and its size is 0.
+            var encfsPathInfo = new EncFSFileInfo(EncFSPath.Root, true, DateTime.Now, 0);
+            return new EncFSFileInfoEncFSFileProviderUnixFileSystem {
+                EncFSFileInfo = encfsPathInfo,
+                UnixFileSystemEntry = underlaingFileSystem.Root,
+            };
+        }
+        /// <summary>
+        /// Bypasses the cache for this path but refreshes it with the result. Missing ancestors are
+        /// resolved recursively, so each level of depth costs one extra lookup the first time.
+        /// Returns null when the entry does not exist.
+        /// </summary>
+        public EncFSFileInfoEncFSFileProviderUnixFileSystem GetFileInfoForce(EncFSPath srcPath) {
+            if (srcPath.IsRoot) {
+                return GetRootFileInfo2();
+            }
+            var parentPathInfoEncFS = FileSystemPathInfoCached(srcPath.ParentPath);
+            if (parentPathInfoEncFS == null) {
+                parentPathInfoEncFS = GetFileInfoForce(srcPath.ParentPath);
+            }
+            // This blocks on the async call. The parent is cast to a directory entry, so it fails
+            // if the parent path names a file or was not found.
+            var unixFileSystemEntry = underlaingFileSystem.GetEntryByNameAsync((IUnixDirectoryEntry)parentPathInfoEncFS.UnixFileSystemEntry, srcPath.LastComponent, CancellationToken.None).Result;
+            if (unixFileSystemEntry == null) {
+                return null;
+            }
+            // If no write time is known, the current local time is used. Directories get a size of
+            // 0.
+            var unixFileInfo = new EncFSFileInfoEncFSFileProviderUnixFileSystem {
+                UnixFileSystemEntry = unixFileSystemEntry,
+                EncFSFileInfo = new EncFSFileInfo(srcPath, unixFileSystemEntry is IUnixDirectoryEntry, (unixFileSystemEntry.LastWriteTime.HasValue ? unixFileSystemEntry.LastWriteTime.Value.DateTime : DateTime.Now), (unixFileSystemEntry is IUnixFileEntry ? (unixFileSystemEntry as IUnixFileEntry).Size : 0))
+            };
+
+            FileSystemPathInfoAddToCache(srcPath, unixFileInfo);
+
+            return unixFileInfo;
+
+        }
+        public List<IEncFSFileInfo> ListFiles(EncFSPath dirPath) {
+            var dir = FileSystemPathInfoCached(dirPath);
+            if (dir == null) {
+                dir = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(dirPath);
+            }
+            // The listed children are not added to the cache, so later lookups of them still go to
+            // the underlying file system.
+            var files = underlaingFileSystem.GetEntriesAsync((IUnixDirectoryEntry)dir.UnixFileSystemEntry, CancellationToken.None).Result;
+            var list = new List<IEncFSFileInfo>();
+            var encfsFiles = files.Select(file => new EncFSFileInfoEncFSFileProviderUnixFileSystem {
+                UnixFileSystemEntry = file,
+                EncFSFileInfo =  new EncFSFileInfo(dir.Path.Append(file.Name), file is IUnixDirectoryEntry, (file.LastWriteTime.HasValue ? file.LastWriteTime.Value.DateTime : DateTime.Now), (file is IUnixFileEntry ? (file as IUnixFileEntry).Size : 0))
+            }).ToList();
+            list.AddRange(encfsFiles);
+
+            return list;
+        }
+
+        /// <summary>
+        /// Looks up the source parent, the source and the destination parent before moving
+        /// anything. The source is cast to a file entry, and neither path's cache entry is updated
+        /// afterwards.
+        /// </summary>
+        public void Move(EncFSPath srcPath, EncFSPath dstPath) {
+            var srcParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath.ParentPath);
+            var src = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath);
+            var dstParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(dstPath.ParentPath);
+            var result = underlaingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, (IUnixFileEntry)src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
+        }
+
+        public void Delete(EncFSPath srcPath) {
+            var fileInfo = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath);
+            
+            // The entry is unlinked first and only then dropped from the cache, so a failed unlink
+            // leaves the cached entry in place.
+            underlaingFileSystem.UnlinkAsync(fileInfo.UnixFileSystemEntry, CancellationToken.None).Wait();
+            FileSystemPathInfoRemoveFromCache(srcPath);
+        }
+
+        public void CreateDirectory(EncFSPath dirPath) {
+            var newDir = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(dirPath.ParentPath);
+            var result = underlaingFileSystem.CreateDirectoryAsync(newDir, dirPath.LastComponent, CancellationToken.None).Result;
+        }
+
+        public IEncFSFileInfo CreateFile(EncFSPath dstFilePath) {
+            // The existence check and the creation below are two separate steps, so nothing here
+            // stops another caller from creating the file in between.
+            if (Exists(dstFilePath)) {
+                throw new IOException("File already exists");
+            }
+            var file = GetFile(dstFilePath);
+            try {
+                var parent = underlaingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
+                IUnixFileSystemEntry entry;
+                using (var stream = new MemoryStream()) {
+                    // Creates the file empty from a zero-length stream; the content is written
+                    // later through OpenOutputStream.
+                    underlaingFileSystem.CreateAsync((IUnixDirectoryEntry)parent, dstFilePath.LastComponent, stream, CancellationToken.None).Wait();
+                }
+
+                entry = underlaingFileSystem.GetEntryByEncFsPath(dstFilePath);
+                
+                // This assumes the new entry reports a write time. The returned info carries no
+                // underlying entry and is not cached.
+                return new EncFSFileInfoEncFSFileProviderUnixFileSystem { EncFSFileInfo = new EncFSFileInfo(dstFilePath, entry is IUnixDirectoryEntry, entry.LastWriteTime.Value.DateTime, 0) };
+            } catch (Exception ex) {
+                throw new IOException("Failed to create a new file", ex);
+            }
+        }
+
+        /// <summary>
+        /// Works only on local disk paths. If the destination file is missing, it is created empty
+        /// before being overwritten by the copy.
+        /// </summary>
+        public void Copy(EncFSPath srcFilePath, EncFSPath dstFilePath) {
+            var srcPath = GetFullPath(srcFilePath);
+            var dstPath = GetFullPath(dstFilePath);
+            if (Directory.Exists(srcPath))
+                throw new IOException($"Source file '{srcPath}' is a directory!");
+            if (!File.Exists(srcPath))
+                throw new FileNotFoundException($"Source file '{srcPath}' doesn't exist!");
+            if (Directory.Exists(dstPath))
+                throw new IOException($"Destination file '{dstPath} is a directory!");
+            if (!File.Exists(dstPath))
+                File.Create(dstPath).Close();
+            File.Copy(srcPath, dstPath, true);
+        }
+
+        public Stream OpenInputStream(EncFSPath srcFilePath) {
+            var fileEntry = (IUnixFileEntry)underlaingFileSystem.GetEntryByEncFsPath(srcFilePath);
+            return underlaingFileSystem.OpenReadAsync(fileEntry, 0L, CancellationToken.None).Result;
+        }
+
+        [UsedImplicitly]
+        public Stream OpenOutputStream(EncFSPath dstFilePath) {
+            return OpenOutputStream(dstFilePath, 0L);
+        }
+
+        /// <summary>
+        /// Writes go to a local temp file, and the upload to the underlying file system happens
+        /// only when the stream is closed. The outputLength argument is not used.
+        /// </summary>
+        public Stream OpenOutputStream(EncFSPath dstFilePath, long outputLength) {
+            var tempFileName = Path.GetTempFileName();
+            Action a = () => {
+                var parent = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
+                var file = (IUnixFileEntry)underlaingFileSystem.GetEntryByEncFsPath(dstFilePath);
+                using (var fs = new FileInfo(tempFileName).OpenRead()) {
+                    // A missing target is created under its parent, and an existing one has its
+                    // content replaced.
+                    if (file == null) {
+                        var tempResult = underlaingFileSystem.CreateAsync(parent, dstFilePath.LastComponent, fs, CancellationToken.None).Result;
+                    } else {
+                        var result = underlaingFileSystem.ReplaceAsync(file, fs, CancellationToken.None).Result;
+                    }
+                }
+                // Refreshes the cached entry so that later lookups see the new size and write
+                // time.
+                GetFileInfoForce(dstFilePath);
+            };
+            return new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), a);
+        }
+
+        private EncFSFileInfoEncFSFileProviderUnixFileSystem ConvertFileToFileInfo(EncFSPath srcPath, FileInfo fi) {
+            return new EncFSFileInfoEncFSFileProviderUnixFileSystem { EncFSFileInfo = new EncFSFileInfo(srcPath, false, fi.LastWriteTimeUtc, fi.Length) };
+        }
+
+        private EncFSFileInfo ConvertDirectoryToFileInfo(EncFSPath srcPath) {
+            string fullPath = GetFullPath(srcPath);
+            return ConvertDirectoryToFileInfo(srcPath, new DirectoryInfo(fullPath));
+        }
+
+        private EncFSFileInfo ConvertDirectoryToFileInfo(EncFSPath srcPath, DirectoryInfo di) {
+            return new EncFSFileInfo(srcPath, true, di.LastWriteTimeUtc, 0L);
+        }
+
+        public void Dispose() {
+
+        }
+    }
+
+    public static class Extender {
+        public static IUnixFileSystemEntry GetEntryByEncFsPath(this IUnixFileSystem underlaingFileSystem, EncFSPath path) {
+            // Each path level makes one recursive lookup, so resolving "a/b/c" asks for "a", then
+            // "b", then "c". A missing middle level ends up with a null parent being passed down.
+            if (path == EncFSPath.Root) return underlaingFileSystem.Root;
+            var parent = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(path.ParentPath);
+            var file = underlaingFileSystem.GetEntryByNameAsync(parent, path.LastComponent, CancellationToken.None).Result;
+            return file;
+        }
+    }
+}

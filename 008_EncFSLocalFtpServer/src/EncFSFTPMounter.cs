@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Net.Security;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using EncFSFileProvider;
+using EncFSFileProvider.GoogleDrive;
+using EncFS;
+using EncFS.UnixFileSystem;
+using FubarDev.FtpServer;
+using FubarDev.FtpServer.AccountManagement;
+using FubarDev.FtpServer.FileSystem;
+using NLog;
+using EncFS.Utils;
+using EncFS.Exceptions;
+using FubarDev.FtpServer.AccountManagement.Anonymous;
+
+namespace EncFSLocalFtpServer
+{
+    public class EncFSFTPMounter : IEncFSFTPMounter,IDisposable
+    {
+        public class FileSystemClassFactoryCreatedEventArgs:EventArgs
+        {
+            public IFileSystemClassFactory FileSystemProvider { get; set; }
+        }
+
+        public event EventHandler<FileSystemClassFactoryCreatedEventArgs> OnFileSystemClassFactoryCreated;
+
+        public class EncFSVolumeCreatedEventArgs:EventArgs
+        {
+            public EncFSVolume Volume { get; set; }
+        }
+        public event EventHandler<EncFSVolumeCreatedEventArgs> OnEncFSVolumeCreated;
+
+        public class EncFSConfigLoadedEventArgs : EventArgs
+        {
+            public EncFSConfig Config { get; set; }
+        }
+
+        public event EventHandler<EncFSConfigLoadedEventArgs> OnEncFSConfigLoaded;
+
+        private static object lockObj=new object();
+        protected readonly Stack<IDisposable> FileSystems = new Stack<IDisposable>();
+        private FtpServer ftpServer;
+        protected int Port { get; private set; }
+        private Uri uri;
+        private Uri configuri;
+        private Func<String> passwordRequestFunc;
+        bool allowCreateVolume=false;
+
+        public EncFSFTPMounter(uint port,Uri uri, Func<string> passwordRequest, Uri externalConfigUriParam=null, bool allowCreateVolume=false)
+        {
+            this.Port = (int)port;
+            this.uri = uri;
+            this.allowCreateVolume = allowCreateVolume;
+
+            if (externalConfigUriParam != null)
+                configuri = externalConfigUriParam;
+            else
+            {
+                UriBuilder builder = new UriBuilder(uri);
+                if(builder.Path.EndsWith("/"))
+                    builder.Path = builder.Path + EncFSVolume.ConfigFileName.LastComponent;
+                else
+                    builder.Path = builder.Path + "/" + EncFSVolume.ConfigFileName.LastComponent;
+                configuri = builder.Uri;
+            }
+
+            this.passwordRequestFunc = passwordRequest;
+        }
+
+        ~EncFSFTPMounter()
+        {
+            Dispose(false);
+        }
+
+
+        /// <summary>
+        /// Dispose this instance.
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Umount encfs and end
+        /// </summary>
+        public bool Umount()
+        {
+            lock (lockObj)
+            {
+                return UmountUnSafe();
+            }
+        }
+
+        protected virtual void StopFtpServer()
+        {
+            if (ftpServer != null)
+            {
+                try
+                {
+                    ftpServer.Stop();
+                    System.Threading.SpinWait.SpinUntil(() => false, 10000);
+                    System.Threading.Thread.Sleep(10000);
+                    ftpServer.Dispose();
+                }
+                finally
+                {
+                    ftpServer = null;
+                }
+            }
+        }
+
+        public bool UmountUnSafe()
+        {
+            StopFtpServer();
+
+            //dispose filesystem Stack
+            while (FileSystems.Any())
+            {
+                FileSystems.Pop().Dispose();
+            }
+            return true;
+        }
+
+        public virtual bool Mount()
+        {
+            string password = passwordRequestFunc();
+            if (string.IsNullOrWhiteSpace(password))
+            {
+                return false;
+            }
+
+            //generate robust parent directory uri
+            UriBuilder builderparent = new UriBuilder(configuri);
+            builderparent.Path = builderparent.Path.Remove(builderparent.Path.LastIndexOf("/"));
+
+            IEncFSFileProvider underlaingFSEncFSProvider;
+
+            //select file system provider
+            if (configuri.Scheme == "file")
+            {
+                underlaingFSEncFSProvider = new EncFSLocalFileProvider(new DirectoryInfo(builderparent.Path));
+                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+            }
+            else if (configuri.Scheme == "gdrive")
+            {
+                underlaingFSEncFSProvider = new EncFSFileProviderGoogleDrive(builderparent.Uri);
+                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+            }
+            else if (configuri.Scheme == "gdrive2")
+            {
+                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(builderparent.Uri);
+                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+            }
+            else
+            {
+                throw new NotImplementedException();
+            }
+
+            //select EncFSVolume
+            EncFSVolumeBuilder.PasswordBuilder encFSVolumeBuilderObj;
+            if (!underlaingFSEncFSProvider.Exists(EncFSVolume.ConfigFileName))
+            {
+                if (allowCreateVolume)
+                {
+                    EncFSConfig config = EncFSConfigFactory.CreateDefault();
+                    if (OnEncFSConfigLoaded != null)
+                    {
+                        OnEncFSConfigLoaded(this, new EncFSConfigLoadedEventArgs() { Config = config });
+                    }
+                    encFSVolumeBuilderObj = new EncFSVolumeBuilder()
+                            .WithFileProvider(()=>underlaingFSEncFSProvider)
+                            .WithConfig(config)
+                            .WithPassword(password);
+                    encFSVolumeBuilderObj.WriteVolumeConfig();
+                }
+                else
+                {
+                    throw new ApplicationException("EncFS config file does not exists. Use --create parameter for create it.");
+                }
+            }
+            else
+            {
+                EncFSConfig config;
+                using (Stream s = underlaingFSEncFSProvider.OpenInputStream(EncFSVolume.ConfigFileName))
+                {
+                    config = EncFSConfigParser.ParseConfigStream(s);
+                }
+                if (OnEncFSConfigLoaded != null)
+                {
+                    OnEncFSConfigLoaded(this, new EncFSConfigLoadedEventArgs() { Config = config });
+                }
+                encFSVolumeBuilderObj = new EncFSVolumeBuilder()
+                            .WithFileProvider(() => underlaingFSEncFSProvider)
+                            .WithConfig(config)
+                            .WithPassword(password);
+            }
+            EncFSVolume encFSVolume = encFSVolumeBuilderObj.BuildVolume();
+            FileSystems.Push(encFSVolume);
+            if (OnEncFSVolumeCreated != null)
+            {
+                OnEncFSVolumeCreated(this, new EncFSVolumeCreatedEventArgs() { Volume = encFSVolume });
+            }
+
+            UnixFileSystemForEncFSFileSystemProviderFileSystemClassFactory fileSystemProvider = new UnixFileSystemForEncFSFileSystemProviderFileSystemClassFactory("/", encFSVolume);
+            if (OnFileSystemClassFactoryCreated != null)
+            {
+                OnFileSystemClassFactoryCreated(this, new FileSystemClassFactoryCreatedEventArgs() { FileSystemProvider = fileSystemProvider });
+            }
+            StartFtpServer(fileSystemProvider);
+
+            return true;
+        }
+
+        protected virtual void StartFtpServer(IFileSystemClassFactory fileSystemProvider)
+        {
+            //Build ftp server
+            AnonymousMembershipProvider membershipProvider = new AnonymousMembershipProvider(new NoValidation());
+            var commandHandlerExtensions = new CustomAssemblyFtpCommandHandlerFactory(typeof(FtpServer).Assembly, new[] {typeof(FubarDev.FtpServer.AuthTls.AuthTlsCommandHandler).Assembly  });
+
+            ftpServer = new FtpServer(fileSystemProvider, membershipProvider, "127.0.0.1", Port,commandHandlerExtensions)
+            {
+                DefaultEncoding = Encoding.Default,
+                LogManager = new FtpLogManager()
+            };
+
+            try
+            {
+                ftpServer.Start();
+            }
+            catch(Exception ex)
+            {
+                Exender.Process(ex);
+            }
+
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            EncFs.Windows.Forms.UI.Common.FWExtensions.Logging("Dokan Dispose begins");
+
+            if (disposing)
+            {
+                lock (lockObj)
+                {
+                    //dispose filesystem Stack
+                    UmountUnSafe();
+                }
+            }
+
+            EncFs.Windows.Forms.UI.Common.FWExtensions.Logging("Dokan Dispose ends");
+        }
+    }
+}
