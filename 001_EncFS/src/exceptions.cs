@@ -63,4 +63,40 @@ namespace EncFS {
         [UsedImplicitly]
         protected EncFSInvalidPasswordException(SerializationInfo info, StreamingContext context) : base(info, context) {}
     }
+    /// <summary>
+    /// Stored data that cannot be decoded, such as a name with a length or character that no
+    /// encoding produces.
+    /// </summary>
+    [Serializable]
+    public class EncFSCorruptDataException : EncFSException {
+        [UsedImplicitly]
+        public EncFSCorruptDataException() {}
+
+        [UsedImplicitly]
+        public EncFSCorruptDataException(string message) : base(message) {}
+
+        [UsedImplicitly]
+        public EncFSCorruptDataException(string message, Exception inner) : base(message, inner) {}
+
+        [UsedImplicitly]
+        protected EncFSCorruptDataException(SerializationInfo info, StreamingContext context) : base(info, context) {}
+    }
+
+    /// <summary>
+    /// Stored data whose MAC does not match what was decoded.
+    /// </summary>
+    [Serializable]
+    public class EncFSChecksumException : EncFSException {
+        [UsedImplicitly]
+        public EncFSChecksumException() {}
+
+        [UsedImplicitly]
+        public EncFSChecksumException(string message) : base(message) {}
+
+        [UsedImplicitly]
+        public EncFSChecksumException(string message, Exception inner) : base(message, inner) {}
+
+        [UsedImplicitly]
+        protected EncFSChecksumException(SerializationInfo info, StreamingContext context) : base(info, context) {}
+    }
 }
