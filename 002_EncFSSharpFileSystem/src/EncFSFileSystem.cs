@@ -80,13 +80,13 @@ namespace EncFS.SharpFileSystem
             EncFSFilenameEncryptionAlgorithm fea = volume.Config.FilenameAlgorithm;
             switch(fea.KnownFilenameEncryptionAlgorithm)
             {
-                case EncFSKnownFilenameEncryptionAlgorithm.Null:
+                case EncFSKnownFilenameEncryptionAlgorithm.NullFilenameEncryptionAlgorithm:
                     return new NullFilenameEncryptionStrategy(volume, volumePath);
-                case EncFSKnownFilenameEncryptionAlgorithm.Block:
+                case EncFSKnownFilenameEncryptionAlgorithm.BlockFilenameEncryptionAlgorithm:
                     return new BlockFilenameEncryptionStrategy(volume, volumePath);
-                case EncFSKnownFilenameEncryptionAlgorithm.Block32:
+                case EncFSKnownFilenameEncryptionAlgorithm.Block32FilenameEncryptionAlgorithm:
                     return new Block32FilenameEncryptionStrategy(volume, volumePath);
-                case EncFSKnownFilenameEncryptionAlgorithm.Stream:
+                case EncFSKnownFilenameEncryptionAlgorithm.StreamFilenameEncryptionAlgorithm:
                     return new StreamFilenameEncryptionStrategy(volume, volumePath);
                 default:
                     throw new InvalidOperationException("Not implemented:" + fea);
@@ -98,13 +98,13 @@ namespace EncFS.SharpFileSystem
             EncFSFilenameEncryptionAlgorithm fea = volume.Config.FilenameAlgorithm;
             switch (fea.KnownFilenameEncryptionAlgorithm)
             {
-                case EncFSKnownFilenameEncryptionAlgorithm.Null:
+                case EncFSKnownFilenameEncryptionAlgorithm.NullFilenameEncryptionAlgorithm:
                     return new NullFilenameDecryptionStrategy(volume, volumePath);
-                case EncFSKnownFilenameEncryptionAlgorithm.Block:
+                case EncFSKnownFilenameEncryptionAlgorithm.BlockFilenameEncryptionAlgorithm:
                     return new BlockFilenameDecryptionStrategy(volume, volumePath);
-                case EncFSKnownFilenameEncryptionAlgorithm.Block32:
+                case EncFSKnownFilenameEncryptionAlgorithm.Block32FilenameEncryptionAlgorithm:
                     return new Block32FilenameDecryptionStrategy(volume, volumePath);
-                case EncFSKnownFilenameEncryptionAlgorithm.Stream:
+                case EncFSKnownFilenameEncryptionAlgorithm.StreamFilenameEncryptionAlgorithm:
                     return new StreamFilenameDecryptionStrategy(volume, volumePath);
                 default:
                     throw new InvalidOperationException("Not implemented: " + fea);
