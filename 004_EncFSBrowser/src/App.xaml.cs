@@ -29,7 +29,7 @@ namespace EncFSBrowser
                     }
                     else if (uri.Scheme == "gdrive")
                     {
-                        return new EncFSFileProviderGoogleDrive(uri);
+                        return new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(uri);
                     }
                     else if (uri.Scheme == "gdrive2")
                     {

@@ -151,7 +151,7 @@ namespace EncFSLocalFtpServer
             }
             else if (configuri.Scheme == "gdrive")
             {
-                underlaingFSEncFSProvider = new EncFSFileProviderGoogleDrive(builderparent.Uri);
+                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(builderparent.Uri);
                 FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
             }
             else if (configuri.Scheme == "gdrive2")

@@ -361,7 +361,7 @@ namespace SharpFileSystem.GoogleDrive
                             result.Add(info.FileSystemPath);
                             // Dictionary.Add throws on a duplicate key, so two Drive entries with
                             // the same name in one folder make the listing fail.
-                            entities.Add(info.FileSystemPath.Path, info);
+                            entities.Add(itemPath.ToString().TrimEnd('/'), info);
 
                         }
                         catch (Exception ex)
@@ -747,7 +747,9 @@ namespace SharpFileSystem.GoogleDrive
             var service = new DriveService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
-                ApplicationName = ApplicationName
+                ApplicationName = ApplicationName,
+                // Unset, the service keeps Google's own address.
+                BaseUri = Environment.GetEnvironmentVariable("ENCFS_GDRIVE_BASE_URI")
             });
 
 
