@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 
+// The FTP server tests start servers and clients in this process; run one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EncFS.Tests
 {
     /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
+using FubarDev.FtpServer.BackgroundTransfer;
 using FubarDev.FtpServer.FileSystem;
 
 namespace EncFS.UnixFileSystem {
@@ -85,11 +86,11 @@ namespace EncFS.UnixFileSystem {
 
         public async Task<IUnixFileSystemEntry> MoveAsync(IUnixDirectoryEntry parent, IUnixFileSystemEntry source, IUnixDirectoryEntry target, string fileName, CancellationToken cancellationToken) {
             var parentDir = (EncFSVolumeToIUnixDirectoryEntry)parent;
-            var directoryEntryToMove = (EncFSVolumeToIUnixFileEntry)source;
+            var pathToMove = source is EncFSVolumeToIUnixDirectoryEntry directoryEntryToMove ? directoryEntryToMove.Info.Path : ((EncFSVolumeToIUnixFileEntry)source).Info.Path;
             var targetEntry = (EncFSVolumeToIUnixDirectoryEntry)target;
             var newPath = targetEntry.Info.Path.Append(fileName);
 
-            Volume.MovePath(directoryEntryToMove.Info.Path, newPath);
+            Volume.MovePath(pathToMove, newPath);
             return await GetEntryByNameAsync(target, fileName, new CancellationToken());
         }
 

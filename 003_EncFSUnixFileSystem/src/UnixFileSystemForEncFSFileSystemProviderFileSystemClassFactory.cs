@@ -1,6 +1,8 @@
 using System.IO;
 using System.Threading.Tasks;
 
+using FubarDev.FtpServer;
+using FubarDev.FtpServer.AccountManagement;
 using FubarDev.FtpServer.FileSystem;
 
 namespace EncFS.UnixFileSystem
@@ -20,10 +22,11 @@ namespace EncFS.UnixFileSystem
           this.volume = volume;
       }
       public bool AllowNonEmptyDirectoryDelete { get; set; }
-      public Task<IUnixFileSystem> Create(string userId, bool isAnonymous) {
+      public Task<IUnixFileSystem> Create(IAccountInformation accountInformation) {
           var path = rootPath;
+          var userId = accountInformation.FtpUser.Identity?.Name;
           if (useUserIdAsSubFolder) {
-              if (isAnonymous) {
+              if (accountInformation.FtpUser.IsAnonymous()) {
                   userId = "anonymous";
               }
                 path = Path.Combine(path, userId);

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Net.Security;
-using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using EncFSFileProvider;
 using EncFSFileProvider.GoogleDrive;
@@ -14,9 +11,7 @@ using EncFS.UnixFileSystem;
 using FubarDev.FtpServer;
 using FubarDev.FtpServer.AccountManagement;
 using FubarDev.FtpServer.FileSystem;
-using NLog;
-using EncFS.Utils;
-using EncFS.Exceptions;
+using Microsoft.Extensions.DependencyInjection;
 using FubarDev.FtpServer.AccountManagement.Anonymous;
 
 namespace EncFSLocalFtpServer
@@ -45,7 +40,8 @@ namespace EncFSLocalFtpServer
 
         private static object lockObj=new object();
         protected readonly Stack<IDisposable> FileSystems = new Stack<IDisposable>();
-        private FtpServer ftpServer;
+        private ServiceProvider ftpServices;
+        private IFtpServerHost ftpServer;
         protected int Port { get; private set; }
         private Uri uri;
         private Uri configuri;
@@ -105,14 +101,13 @@ namespace EncFSLocalFtpServer
             {
                 try
                 {
-                    ftpServer.Stop();
-                    System.Threading.SpinWait.SpinUntil(() => false, 10000);
-                    System.Threading.Thread.Sleep(10000);
-                    ftpServer.Dispose();
+                    ftpServer.StopAsync(System.Threading.CancellationToken.None).Wait();
+                    ftpServices.Dispose();
                 }
                 finally
                 {
                     ftpServer = null;
+                    ftpServices = null;
                 }
             }
         }
@@ -223,21 +218,23 @@ namespace EncFSLocalFtpServer
         {
             //Build ftp server
             AnonymousMembershipProvider membershipProvider = new AnonymousMembershipProvider(new NoValidation());
-            var commandHandlerExtensions = new CustomAssemblyFtpCommandHandlerFactory(typeof(FtpServer).Assembly, new[] {typeof(FubarDev.FtpServer.AuthTls.AuthTlsCommandHandler).Assembly  });
+            var services = new ServiceCollection();
+            services.AddSingleton(fileSystemProvider);
+            services.AddSingleton<IMembershipProvider>(membershipProvider);
+            services.AddFtpServer(builder => { });
+            services.Configure<FtpServerOptions>(options => { options.ServerAddress = "127.0.0.1"; options.Port = Port; });
+            services.Configure<FtpConnectionOptions>(options => options.DefaultEncoding = Encoding.Default);
 
-            ftpServer = new FtpServer(fileSystemProvider, membershipProvider, "127.0.0.1", Port,commandHandlerExtensions)
-            {
-                DefaultEncoding = Encoding.Default,
-                LogManager = new FtpLogManager()
-            };
+            ftpServices = services.BuildServiceProvider();
+            ftpServer = ftpServices.GetRequiredService<IFtpServerHost>();
 
             try
             {
-                ftpServer.Start();
+                ftpServer.StartAsync(System.Threading.CancellationToken.None).Wait();
             }
             catch(Exception ex)
             {
-                Exender.Process(ex);
+                Extender.Process(ex);
             }
 
         }
