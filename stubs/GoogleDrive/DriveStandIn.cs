@@ -192,7 +192,9 @@ namespace GoogleDriveStandIn
         private static string WriteToken(string account)
         {
             var accessToken = "stand-in-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".credentials");
+            // The Personal folder is made when missing (on Linux ~/Documents), so that the Drive
+            // parts, which look it up without making it, find the same folder.
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), ".credentials");
             Directory.CreateDirectory(folder);
             var token = new Dictionary<string, object>
             {
