@@ -390,7 +390,8 @@ namespace EncFSBrowser.Browsers
         {
             foreach (var folder in RootFolders)
             {
-                
+                if (folder.IsLoaded)
+                    folder.LoadChildren();
             }
         }
 

@@ -90,7 +90,7 @@ namespace EncFSBrowser.DataObjects
             return FileInfo
                 .ListFiles()
                 .Where(f => !f.IsDirectory)
-                .OrderBy(d => d.Path)
+                .OrderBy(d => d.Path.ToString())
                 .Select<EncFSFile, EncryptedFile>(f => new EncryptedFile(f))
                 .Cast<File>()
                 .ToList();
@@ -101,7 +101,7 @@ namespace EncFSBrowser.DataObjects
             return FileInfo
                 .ListFiles()
                 .Where(f => f.IsDirectory)
-                .OrderBy(d => d.Path)
+                .OrderBy(d => d.Path.ToString())
                 .Select<EncFSFile, EncryptedFolder>(f => new EncryptedFolder(f))
                 .Cast<Folder>()
                 .ToList();
