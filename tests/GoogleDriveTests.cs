@@ -21,15 +21,17 @@ namespace EncFS.Tests
         [Fact]
         public void DriveFileSystemCreatesListsReadsAndDeletes()
         {
-            using (var drive = new GDriveFileSystem(new Uri("gdrive2://" + DriveStandInFixture.Account + "/vault-" + Guid.NewGuid().ToString("N"))))
+            using (var drive = new GDriveFileSystem(new Uri("gdrive2://" + DriveStandInFixture.Account + "/")))
             {
-                var folder = FileSystemPath.Parse("/folder/");
+                var folder = FileSystemPath.Parse("/folder-" + Guid.NewGuid().ToString("N") + "/");
                 drive.CreateDirectory(folder);
                 var file = folder.AppendFile("it's a file.txt");
                 using (var stream = drive.CreateFile(file))
                     stream.Write(Encoding.UTF8.GetBytes("drive content"));
 
-                Assert.Equal(new[] { "/folder/" }, drive.GetEntities(FileSystemPath.Root).Select(p => p.Path));
+                Assert.Contains(folder.Path, drive.GetEntities(FileSystemPath.Root).Select(p => p.Path));
+                // The second listing of the account root goes through its cached entry.
+                Assert.Contains(folder.Path, drive.GetEntities(FileSystemPath.Root).Select(p => p.Path));
                 Assert.Equal(new[] { file.Path }, drive.GetEntities(folder).Select(p => p.Path).ToArray(), StringComparer.Ordinal);
                 Assert.Equal(13, drive.GetInfo(file, true).Length);
                 Assert.Equal("drive content", ReadAll(drive.OpenFileRead(file)));

@@ -320,7 +320,7 @@ namespace SharpFileSystem.GoogleDrive
                 // says the folder does not exist, in which case the result is empty.
                 if (cache.ContainsKey(path.ToString()))
                 {
-                    if (cache.ContainsKey(path.ParentPath().ToString()))
+                    if (!path.IsRoot() && cache.ContainsKey(path.ParentPath().ToString()))
                     {
                         // Throws KeyNotFoundException if the parent listing is cached but has no
                         // entry for this path.
