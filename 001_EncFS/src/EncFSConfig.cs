@@ -85,7 +85,7 @@ namespace EncFS {
     public static EncFSConfig CreateDefault() {
       return new EncFSConfig {
         Version = 20100713,
-        Creator = "EncFS.NET",
+        Creator = "EncFS client suite",
         CipherName = "ssl/aes",
         CipherMajor = 3,
         CipherMinor = 0,
