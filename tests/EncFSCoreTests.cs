@@ -62,6 +62,20 @@ namespace EncFS.Tests
         }
 
         [Fact]
+        public void ChangedStoredBlockFailsItsMac()
+        {
+            var folder = TestData.CopyVolume("paranoia");
+            using (var volume = Open(folder, TestData.Password))
+            {
+                var stored = Path.Combine(folder, volume.GetFile(EncFSPath.Parse("/long.txt")).EncryptedName);
+                var bytes = System.IO.File.ReadAllBytes(stored);
+                bytes[bytes.Length - 10] ^= 1;
+                System.IO.File.WriteAllBytes(stored, bytes);
+                Assert.Throws<EncFSChecksumException>(() => ReadText(volume, "/long.txt"));
+            }
+        }
+
+        [Fact]
         public void UnsupportedSettingsAreRefused()
         {
             var folder = TestData.CopyVolume("standard");
