@@ -162,6 +162,8 @@ namespace EncFS.Tests
                     client.UploadBytes(Encoding.UTF8.GetBytes("on the drive"), "/docs/note.txt");
                     Assert.Equal(new[] { "note.txt" }, Names(client, "/docs"));
                     Assert.Equal("on the drive", Download(client, "/docs/note.txt"));
+                    client.Rename("/docs", "/papers");
+                    Assert.Equal("on the drive", Download(client, "/papers/note.txt"));
                 }
             }
         }

@@ -231,14 +231,13 @@ namespace EncFSFileProvider.UnixFileSystem {
 
         /// <summary>
         /// Looks up the source parent, the source and the destination parent before moving
-        /// anything. The source is cast to a file entry, and neither path's cache entry is updated
-        /// afterwards.
+        /// anything. Neither path's cache entry is updated afterwards.
         /// </summary>
         public void Move(EncFSPath srcPath, EncFSPath dstPath) {
             var srcParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath.ParentPath);
             var src = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath);
             var dstParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(dstPath.ParentPath);
-            var result = underlaingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, (IUnixFileEntry)src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
+            var result = underlaingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
         }
 
         public void Delete(EncFSPath srcPath) {
