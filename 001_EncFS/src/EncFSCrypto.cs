@@ -14,10 +14,7 @@ namespace EncFS {
     private readonly Aes _aes;
     private readonly HMACSHA1 _hmac;
 
-    public byte[] KeyAndIV { get; private set; }
-
     public EncFSKey(byte[] keyAndIV, int keyLength) {
-      KeyAndIV = keyAndIV;
       var key = keyAndIV.Take(keyLength).ToArray();
       _ivBytes = keyAndIV.Skip(keyLength).Take(IVLength).ToArray();
       _aes = Aes.Create();

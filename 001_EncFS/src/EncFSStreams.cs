@@ -36,8 +36,7 @@ namespace EncFS {
         throw new EncFSCorruptDataException("Block " + blockIndex + " is too short");
       }
       if (config.BlockMACBytes > 0) {
-        ulong? noChain = null;
-        var mac = volume.Key.Mac64(block, config.BlockMACBytes, block.Length - config.BlockMACBytes, ref noChain);
+        var mac = BlockMac(volume, block);
         for (var i = 0; i < config.BlockMACBytes; i++, mac >>= 8) {
           if (block[i] != (byte) mac) {
             throw new EncFSChecksumException("The MAC of block " + blockIndex + " does not match");
@@ -54,14 +53,22 @@ namespace EncFS {
       Buffer.BlockCopy(data, 0, block, overhead, count);
       RandomNumberGenerator.Fill(new Span<byte>(block, config.BlockMACBytes, config.BlockMACRandBytes));
       if (config.BlockMACBytes > 0) {
-        ulong? noChain = null;
-        var mac = volume.Key.Mac64(block, config.BlockMACBytes, block.Length - config.BlockMACBytes, ref noChain);
+        var mac = BlockMac(volume, block);
         for (var i = 0; i < config.BlockMACBytes; i++, mac >>= 8) {
           block[i] = (byte) mac;
         }
       }
       var iv64 = (ulong) blockIndex ^ fileIV;
       return block.Length == config.BlockSize ? volume.Key.BlockEncode(block, iv64) : volume.Key.StreamEncode(block, iv64);
+    }
+
+    /// <summary>
+    /// MAC_64, without chain, of what follows the MAC bytes of a block.
+    /// </summary>
+    private static ulong BlockMac(EncFSVolumeInfo volume, byte[] block) {
+      ulong? noChain = null;
+      var macBytes = volume.Config.BlockMACBytes;
+      return volume.Key.Mac64(block, macBytes, block.Length - macBytes, ref noChain);
     }
 
     public static int ReadFully(Stream stream, byte[] buffer, int count) {

@@ -95,8 +95,9 @@ namespace EncFS {
           if (bytes.Length < 3) {
             throw new EncFSCorruptDataException("The stored name '" + storedName + "' is too short");
           }
-          plain = key.StreamDecode(bytes.Skip(2).ToArray(), ReadMac(bytes) ^ chainBefore);
-          CheckMac(storedName, ReadMac(bytes), key.Mac16(plain, ref chain));
+          var mac = ReadMac(bytes);
+          plain = key.StreamDecode(bytes.Skip(2).ToArray(), mac ^ chainBefore);
+          CheckMac(storedName, mac, key.Mac16(plain, ref chain));
           return Encoding.UTF8.GetString(plain);
         }
         default: {
@@ -104,12 +105,13 @@ namespace EncFS {
           if (bytes.Length < 2 + BlockLength || (bytes.Length - 2) % BlockLength != 0) {
             throw new EncFSCorruptDataException("The stored name '" + storedName + "' has a length that no name has");
           }
-          plain = key.BlockDecode(bytes.Skip(2).ToArray(), ReadMac(bytes) ^ chainBefore);
+          var mac = ReadMac(bytes);
+          plain = key.BlockDecode(bytes.Skip(2).ToArray(), mac ^ chainBefore);
           var padLength = plain[plain.Length - 1];
           if (padLength < 1 || padLength > BlockLength) {
             throw new EncFSCorruptDataException("The stored name '" + storedName + "' has a wrong padding");
           }
-          CheckMac(storedName, ReadMac(bytes), key.Mac16(plain, ref chain));
+          CheckMac(storedName, mac, key.Mac16(plain, ref chain));
           return Encoding.UTF8.GetString(plain, 0, plain.Length - padLength);
         }
       }

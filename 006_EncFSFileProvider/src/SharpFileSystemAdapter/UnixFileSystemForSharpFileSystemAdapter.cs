@@ -41,7 +41,7 @@ namespace UnixFileSystem.SharpFileSystemAdapter
 
         private static IFileSystemPath PathOf(IUnixFileSystemEntry entry)
         {
-            return entry is SharpFileSystemDirectoryEntry directory ? directory.Path : ((SharpFileSystemFileEntry)entry).Path;
+            return ((SharpFileSystemEntry)entry).Path;
         }
 
         public Task<IReadOnlyList<IUnixFileSystemEntry>> GetEntriesAsync(IUnixDirectoryEntry directoryEntry, CancellationToken cancellationToken)
@@ -147,9 +147,12 @@ namespace UnixFileSystem.SharpFileSystemAdapter
         }
     }
 
-    public class SharpFileSystemDirectoryEntry : IUnixDirectoryEntry
+    /// <summary>
+    /// What a folder and a file entry share: the path, its time, and full permissions.
+    /// </summary>
+    public abstract class SharpFileSystemEntry : IUnixFileSystemEntry
     {
-        public SharpFileSystemDirectoryEntry(IUnixFileSystem fileSystem, IFileSystemPath path, DateTime? lastWriteTimeUtc)
+        protected SharpFileSystemEntry(IUnixFileSystem fileSystem, IFileSystemPath path, DateTime? lastWriteTimeUtc)
         {
             FileSystem = fileSystem;
             Path = path;
@@ -158,9 +161,7 @@ namespace UnixFileSystem.SharpFileSystemAdapter
 
         public IFileSystemPath Path { get; }
         public IUnixFileSystem FileSystem { get; }
-        public bool IsRoot => Path.Path == "/";
-        public bool IsDeletable => !IsRoot;
-        public string Name => IsRoot ? string.Empty : Path.EntityName;
+        public virtual string Name => Path.EntityName;
         public IUnixPermissions Permissions { get; } = new GenericUnixPermissions(new GenericAccessMode(true, true, true), new GenericAccessMode(true, true, true), new GenericAccessMode(true, true, true));
         public DateTimeOffset? LastWriteTime { get; }
         public DateTimeOffset? CreatedTime => LastWriteTime;
@@ -169,25 +170,26 @@ namespace UnixFileSystem.SharpFileSystemAdapter
         public string Group => "group";
     }
 
-    public class SharpFileSystemFileEntry : IUnixFileEntry
+    public class SharpFileSystemDirectoryEntry : SharpFileSystemEntry, IUnixDirectoryEntry
     {
-        public SharpFileSystemFileEntry(IUnixFileSystem fileSystem, IFileSystemPath path, long size, DateTime? lastWriteTimeUtc)
+        public SharpFileSystemDirectoryEntry(IUnixFileSystem fileSystem, IFileSystemPath path, DateTime? lastWriteTimeUtc)
+            : base(fileSystem, path, lastWriteTimeUtc)
         {
-            FileSystem = fileSystem;
-            Path = path;
-            Size = size;
-            LastWriteTime = lastWriteTimeUtc.HasValue ? new DateTimeOffset(lastWriteTimeUtc.Value, TimeSpan.Zero) : (DateTimeOffset?)null;
         }
 
-        public IFileSystemPath Path { get; }
-        public IUnixFileSystem FileSystem { get; }
+        public bool IsRoot => Path.Path == "/";
+        public bool IsDeletable => !IsRoot;
+        public override string Name => IsRoot ? string.Empty : Path.EntityName;
+    }
+
+    public class SharpFileSystemFileEntry : SharpFileSystemEntry, IUnixFileEntry
+    {
+        public SharpFileSystemFileEntry(IUnixFileSystem fileSystem, IFileSystemPath path, long size, DateTime? lastWriteTimeUtc)
+            : base(fileSystem, path, lastWriteTimeUtc)
+        {
+            Size = size;
+        }
+
         public long Size { get; }
-        public string Name => Path.EntityName;
-        public IUnixPermissions Permissions { get; } = new GenericUnixPermissions(new GenericAccessMode(true, true, true), new GenericAccessMode(true, true, true), new GenericAccessMode(true, true, true));
-        public DateTimeOffset? LastWriteTime { get; }
-        public DateTimeOffset? CreatedTime => LastWriteTime;
-        public long NumberOfLinks => 1;
-        public string Owner => "owner";
-        public string Group => "group";
     }
 }
