@@ -12,9 +12,9 @@ namespace EncFS.Tests
     [Collection("Drive")]
     public class FtpServerTests : IClassFixture<DriveStandInFixture>
     {
-        private static EncFSFTPMounter Mounter(int port, string uri, string password, bool create = false)
+        private static EncFSFTPMounter Mounter(int port, string uri, string password, bool create = false, string config = null)
         {
-            return new EncFSFTPMounter((uint)port, new Uri(uri), () => password, null, create);
+            return new EncFSFTPMounter((uint)port, new Uri(uri), () => password, config == null ? null : new Uri(config), create);
         }
 
         private static FtpClient Connect(int port)
@@ -60,6 +60,24 @@ namespace EncFS.Tests
                     Assert.Equal(new[] { "docs", "hello.txt", "long.txt" }, Names(client, "/"));
                     Assert.Equal(new[] { "deeper", "inner.txt" }, Names(client, "/docs"));
                     Assert.Equal(TestData.LongText(), Download(client, "/long.txt"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ReadsSettingsOutsideTheVolumeFolder()
+        {
+            var port = DriveStandInFixture.FreePort();
+            var folder = TestData.CopyVolume("paranoia");
+            var settings = Path.Combine(TestData.NewFolder(), "settings.xml");
+            System.IO.File.Move(Path.Combine(folder, ".encfs6.xml"), settings);
+            using (var mounter = Mounter(port, "file://" + folder, TestData.Password, config: "file://" + settings))
+            {
+                Assert.True(mounter.Mount());
+                using (var client = Connect(port))
+                {
+                    Assert.Equal(new[] { "docs", "hello.txt", "long.txt" }, Names(client, "/"));
+                    Assert.Equal("hello world\n", Download(client, "/hello.txt"));
                 }
             }
         }

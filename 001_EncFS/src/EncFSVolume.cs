@@ -281,14 +281,14 @@ namespace EncFS {
 
       /// <summary>
       /// Makes a new salt and volume key for the settings given to WithConfig, and writes them to
-      /// the provider's settings file.
+      /// the provider's settings file, or to the given stream, which it then closes.
       /// </summary>
-      public PasswordBuilder WriteVolumeConfig() {
+      public PasswordBuilder WriteVolumeConfig(Stream output = null) {
         if (_builder._config == null) {
           throw new InvalidOperationException("WithConfig is needed to write the settings");
         }
         EncFSVolumeInfo.CreateVolumeKey(_builder._config, _password);
-        using (var stream = Provider.OpenOutputStream(EncFSVolume.ConfigFileName, 0)) {
+        using (var stream = output ?? Provider.OpenOutputStream(EncFSVolume.ConfigFileName, 0)) {
           EncFSConfigParser.WriteConfigStream(_builder._config, stream);
         }
         return this;

@@ -135,33 +135,17 @@ namespace EncFSLocalFtpServer
             //generate robust parent directory uri
             UriBuilder builderparent = new UriBuilder(configuri);
             builderparent.Path = builderparent.Path.Remove(builderparent.Path.LastIndexOf("/"));
+            UriBuilder buildervolume = new UriBuilder(uri);
+            buildervolume.Path = buildervolume.Path.TrimEnd('/');
+            EncFSPath configPath = EncFSPath.Root.Append(Uri.UnescapeDataString(configuri.Segments.Last()));
 
-            IEncFSFileProvider underlaingFSEncFSProvider;
-
-            //select file system provider
-            if (configuri.Scheme == "file")
-            {
-                underlaingFSEncFSProvider = new EncFSLocalFileProvider(new DirectoryInfo(builderparent.Path));
-                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
-            }
-            else if (configuri.Scheme == "gdrive")
-            {
-                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(builderparent.Uri);
-                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
-            }
-            else if (configuri.Scheme == "gdrive2")
-            {
-                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(builderparent.Uri);
-                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
-            }
-            else
-            {
-                throw new NotImplementedException();
-            }
+            //the volume's files come from the volume uri, the settings from the folder of the config uri
+            IEncFSFileProvider underlaingFSEncFSProvider = OpenProvider(buildervolume.Uri);
+            IEncFSFileProvider configFSEncFSProvider = builderparent.Uri == buildervolume.Uri ? underlaingFSEncFSProvider : OpenProvider(builderparent.Uri);
 
             //select EncFSVolume
             EncFSVolumeBuilder.PasswordBuilder encFSVolumeBuilderObj;
-            if (!underlaingFSEncFSProvider.Exists(EncFSVolume.ConfigFileName))
+            if (!configFSEncFSProvider.Exists(configPath))
             {
                 if (allowCreateVolume)
                 {
@@ -174,7 +158,7 @@ namespace EncFSLocalFtpServer
                             .WithFileProvider(()=>underlaingFSEncFSProvider)
                             .WithConfig(config)
                             .WithPassword(password);
-                    encFSVolumeBuilderObj.WriteVolumeConfig();
+                    encFSVolumeBuilderObj.WriteVolumeConfig(configFSEncFSProvider.OpenOutputStream(configPath, 0));
                 }
                 else
                 {
@@ -184,7 +168,7 @@ namespace EncFSLocalFtpServer
             else
             {
                 EncFSConfig config;
-                using (Stream s = underlaingFSEncFSProvider.OpenInputStream(EncFSVolume.ConfigFileName))
+                using (Stream s = configFSEncFSProvider.OpenInputStream(configPath))
                 {
                     config = EncFSConfigParser.ParseConfigStream(s);
                 }
@@ -212,6 +196,36 @@ namespace EncFSLocalFtpServer
             StartFtpServer(fileSystemProvider);
 
             return true;
+        }
+
+        /// <summary>
+        /// Selects the file system provider for a folder uri.
+        /// </summary>
+        private IEncFSFileProvider OpenProvider(Uri folderuri)
+        {
+            IEncFSFileProvider underlaingFSEncFSProvider;
+
+            //select file system provider
+            if (folderuri.Scheme == "file")
+            {
+                underlaingFSEncFSProvider = new EncFSLocalFileProvider(new DirectoryInfo(folderuri.LocalPath));
+                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+            }
+            else if (folderuri.Scheme == "gdrive")
+            {
+                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(folderuri);
+                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+            }
+            else if (folderuri.Scheme == "gdrive2")
+            {
+                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(folderuri);
+                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+            }
+            else
+            {
+                throw new NotImplementedException();
+            }
+            return underlaingFSEncFSProvider;
         }
 
         protected virtual void StartFtpServer(IFileSystemClassFactory fileSystemProvider)
