@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using EncFSBrowser.DataObjects;
@@ -73,6 +74,28 @@ namespace EncFS.Tests
             var files = docs.ListFiles();
             Assert.Equal(new[] { "a.txt", "b.txt", "inner.txt" }, files.Select(f => f.Name).OrderBy(n => n));
             Assert.Equal("into a folder", Export(files.Single(f => f.Name == "a.txt")));
+
+            // A source that may only be read is imported too.
+            var readOnly = Source("read only");
+            Chattr("+i", readOnly);
+            try
+            {
+                foreach (var target in new Folder[] { root, docs })
+                    Assert.Equal("read only", Export(target.CopyFrom(readOnly, "ro.txt")));
+            }
+            finally
+            {
+                Chattr("-i", readOnly);
+            }
+        }
+
+        private static void Chattr(string flag, string path)
+        {
+            using (var chattr = Process.Start("chattr", new[] { flag, path }))
+            {
+                chattr.WaitForExit();
+                Assert.Equal(0, chattr.ExitCode);
+            }
         }
 
         [Fact]

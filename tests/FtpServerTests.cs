@@ -2,8 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Security.Claims;
 using System.Text;
+using System.Threading;
+using EncFS.UnixFileSystem;
 using EncFSLocalFtpServer;
+using FubarDev.FtpServer.AccountManagement;
 using FluentFTP;
 using Xunit;
 
@@ -60,7 +64,40 @@ namespace EncFS.Tests
                     Assert.Equal(new[] { "docs", "hello.txt", "long.txt" }, Names(client, "/"));
                     Assert.Equal(new[] { "deeper", "inner.txt" }, Names(client, "/docs"));
                     Assert.Equal(TestData.LongText(), Download(client, "/long.txt"));
+                    // A resumed download starts at its restart position.
+                    using (var stream = client.OpenRead("/long.txt", FtpDataType.Binary, 2995, true))
+                    using (var reader = new StreamReader(stream))
+                        Assert.Equal(TestData.LongText().Substring(2995), reader.ReadToEnd());
                 }
+            }
+        }
+
+        private class Account : FubarDev.FtpServer.IAccountInformation
+        {
+            public Account(ClaimsPrincipal user)
+            {
+                FtpUser = user;
+            }
+
+            public FubarDev.FtpServer.AccountManagement.IFtpUser User => null;
+            public ClaimsPrincipal FtpUser { get; }
+            public FubarDev.FtpServer.AccountManagement.IMembershipProvider MembershipProvider => null;
+        }
+
+        [Fact]
+        public void UsersGetTheirOwnFoldersWhenAsked()
+        {
+            using (var volume = new EncFSVolumeBuilder().WithFileProvider(() => new EncFSLocalFileProvider(new DirectoryInfo(TestData.CopyVolume("standard")))).WithPassword(TestData.Password).BuildVolume())
+            {
+                var factory = new UnixFileSystemForEncFSFileSystemProviderFileSystemClassFactory("/", true, volume);
+                var bob = factory.Create(new Account(new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "bob") }, "test")))).Result;
+                var anonymous = factory.Create(new Account(AnonymousMembershipProvider.CreateAnonymousPrincipal("guest@example.com"))).Result;
+                bob.CreateAsync(bob.Root, "mine.txt", new MemoryStream(Encoding.UTF8.GetBytes("bob's")), CancellationToken.None).Wait();
+
+                Assert.Equal(new[] { "mine.txt" }, bob.GetEntriesAsync(bob.Root, CancellationToken.None).Result.Select(e => e.Name));
+                Assert.Empty(anonymous.GetEntriesAsync(anonymous.Root, CancellationToken.None).Result);
+                Assert.True(volume.PathExists(EncFSPath.Parse("/bob/mine.txt")));
+                Assert.True(volume.PathExists(EncFSPath.Parse("/anonymous")));
             }
         }
 
@@ -171,6 +208,7 @@ namespace EncFS.Tests
         {
             var port = DriveStandInFixture.FreePort();
             var uri = scheme + "://" + DriveStandInFixture.Account + "/vault-" + Guid.NewGuid().ToString("N");
+            var temporary = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp");
             using (var mounter = Mounter(port, uri, "drive", true))
             {
                 Assert.True(mounter.Mount());
@@ -184,6 +222,8 @@ namespace EncFS.Tests
                     Assert.Equal("on the drive", Download(client, "/papers/note.txt"));
                 }
             }
+            // The uploads leave no temporary file behind.
+            Assert.Equal(temporary, Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp"));
         }
     }
 }

@@ -36,9 +36,65 @@ namespace EncFS.Tests
                 Assert.Equal(13, drive.GetInfo(file, true).Length);
                 Assert.Equal("drive content", ReadAll(drive.OpenFileRead(file)));
 
-                drive.Delete(file);
-                Assert.False(drive.Exists(file));
+                // Writing or creating a file of a name that is taken replaces its content.
+                var written = DateTime.UtcNow;
+                using (var stream = drive.OpenFileWrite(file))
+                    stream.Write(Encoding.UTF8.GetBytes("new content"));
+                Assert.True(drive.GetInfo(file, true).LastWriteTimeUtc.Value.ToUniversalTime() >= written);
+                using (var stream = drive.CreateFile(file))
+                    stream.Write(Encoding.UTF8.GetBytes("newest content"));
+                Assert.Equal(new[] { file.Path }, drive.GetEntities(folder).Select(p => p.Path).ToArray(), StringComparer.Ordinal);
+
+                // Other instances read and delete it without having looked it up.
+                using (var other = new GDriveFileSystem(new Uri("gdrive2://" + DriveStandInFixture.Account + "/")))
+                    Assert.Equal("newest content", ReadAll(other.OpenFileRead(file)));
+                using (var other = new GDriveFileSystem(new Uri("gdrive2://" + DriveStandInFixture.Account + "/")))
+                {
+                    other.Delete(file);
+                    Assert.False(other.Exists(file));
+                }
                 Assert.Empty(drive.GetEntities(folder));
+            }
+        }
+
+        [Fact]
+        public void DriveListingsHoldEveryPageAndRepeatedNames()
+        {
+            using (var drive = new GDriveFileSystem(new Uri("gdrive2://" + DriveStandInFixture.Account + "/many-" + Guid.NewGuid().ToString("N"))))
+            {
+                for (var i = 0; i < 101; i++)
+                    drive.CreateDirectory(FileSystemPath.Root.AppendDirectory("folder " + i));
+                drive.CreateDirectory(FileSystemPath.Root.AppendDirectory("folder 0"));
+                Assert.Equal(102, drive.GetEntities(FileSystemPath.Root).Count);
+            }
+        }
+
+        [Fact]
+        public void DriveUriHelpersGiveChildAndParentPaths()
+        {
+            var root = new Uri("gdrive2://" + DriveStandInFixture.Account + "/");
+            Assert.Equal("/a", EncFSFileProvider.GoogleDrive.Extender.Append(root, "a").AbsolutePath);
+            Assert.Equal("/a", global::SharpFileSystem.GoogleDrive.Extender.ParentPath(new Uri(root, "/a/b/")).AbsolutePath);
+        }
+
+        [Fact]
+        public void DriveProviderAnswersFromTheDrive()
+        {
+            var account = new Uri("gdrive2://" + DriveStandInFixture.Account + "/provider-" + Guid.NewGuid().ToString("N"));
+            using (var provider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(account))
+            {
+                provider.CreateDirectory(EncFSPath.Parse("/d"));
+                using (var stream = provider.OpenOutputStream(EncFSPath.Parse("/d/a"), 5))
+                    stream.Write(Encoding.UTF8.GetBytes("bytes"));
+
+                Assert.True(provider.IsDirectory(EncFSPath.Parse("/d")));
+                Assert.False(provider.IsDirectory(EncFSPath.Parse("/d/a")));
+                provider.Copy(EncFSPath.Parse("/d/a"), EncFSPath.Parse("/d/b"));
+                Assert.Equal("bytes", ReadAll(provider.OpenInputStream(EncFSPath.Parse("/d/b"))));
+                provider.Move(EncFSPath.Parse("/d/b"), EncFSPath.Parse("/d/c"));
+                Assert.Null(provider.GetFileInfo(EncFSPath.Parse("/d/b")));
+                Assert.False(provider.Exists(EncFSPath.Parse("/none/a")));
+                Assert.Null(provider.GetFileInfo(EncFSPath.Parse("/none/a")));
             }
         }
 

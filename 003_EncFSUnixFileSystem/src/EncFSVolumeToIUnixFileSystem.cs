@@ -11,10 +11,10 @@ using FubarDev.FtpServer.FileSystem;
 namespace EncFS.UnixFileSystem {
     public class EncFSVolumeToIUnixFileSystem : IUnixFileSystem {
         internal EncFSVolume Volume { get; set; }
-        public EncFSVolumeToIUnixFileSystem(EncFSVolume volume) {
+        public EncFSVolumeToIUnixFileSystem(EncFSVolume volume, EncFSPath rootPath = null) {
             Volume = volume;
             FileSystemEntryComparer = StringComparer.OrdinalIgnoreCase;
-            Root = new EncFSVolumeToIUnixDirectoryEntry(this, volume.RootDir.Path, true);
+            Root = new EncFSVolumeToIUnixDirectoryEntry(this, rootPath ?? volume.RootDir.Path, true);
             SupportsAppend = false;
             SupportsNonEmptyDirectoryDelete = true;
         }
@@ -96,7 +96,17 @@ namespace EncFS.UnixFileSystem {
 
         public Task<Stream> OpenReadAsync(IUnixFileEntry fileEntry, long startPosition, CancellationToken cancellationToken) {
             var entry = (EncFSVolumeToIUnixFileEntry)fileEntry;
-            return Task.FromResult<Stream>(Volume.OpenInputStreamForPath(entry.Info.Path));
+            var stream = Volume.OpenInputStreamForPath(entry.Info.Path);
+            // The stream can't seek, so the bytes before a resumed transfer's start are read and dropped.
+            var skipped = new byte[4096];
+            for (var left = startPosition; left > 0; ) {
+                var read = stream.Read(skipped, 0, (int)Math.Min(skipped.Length, left));
+                if (read == 0) {
+                    break;
+                }
+                left -= read;
+            }
+            return Task.FromResult<Stream>(stream);
         }
 
         public Task<IBackgroundTransfer> ReplaceAsync(IUnixFileEntry fileEntry, Stream data, CancellationToken cancellationToken) {

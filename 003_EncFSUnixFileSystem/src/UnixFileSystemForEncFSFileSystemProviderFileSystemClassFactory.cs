@@ -31,7 +31,11 @@ namespace EncFS.UnixFileSystem
               }
                 path = Path.Combine(path, userId);
           }
-          return Task.FromResult<IUnixFileSystem>(new EncFSVolumeToIUnixFileSystem(volume));
+          var root = EncFSPath.Parse(path);
+          if (!volume.PathExists(root)) {
+              volume.CreateDirectory(root);
+          }
+          return Task.FromResult<IUnixFileSystem>(new EncFSVolumeToIUnixFileSystem(volume, root));
       }
     }
 }

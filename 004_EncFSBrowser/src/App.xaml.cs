@@ -25,7 +25,7 @@ namespace EncFSBrowser
                     var uri = new Uri(rootPath);
                     if (uri.Scheme == "file")
                     {
-                        return new EncFSLocalFileProvider(new DirectoryInfo(rootPath));
+                        return new EncFSLocalFileProvider(new DirectoryInfo(uri.LocalPath));
                     }
                     else if (uri.Scheme == "gdrive")
                     {

@@ -28,7 +28,7 @@ namespace EncFSFileProvider.GoogleDrive
 		{
 			UriBuilder b = new UriBuilder (uri);
 
-			b.Path = b.Path + "/" + name;
+			b.Path = b.Path.TrimEnd ('/') + "/" + name;
 			return b.Uri;
 		}
 		public static string LastComponent (this Uri uri)

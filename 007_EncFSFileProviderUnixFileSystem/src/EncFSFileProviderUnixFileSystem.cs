@@ -143,11 +143,8 @@ namespace EncFSFileProvider.UnixFileSystem {
             return FileSystemPath.Root.AppendPath(FileSystemPath.Parse(srcPath.ToString())).Path;
         }
 
-        /// <summary>
-        /// This checks the local disk at the rooted path, not the underlying virtual file system.
-        /// </summary>
         public bool IsDirectory(EncFSPath srcPath) {
-            return Directory.Exists(GetFullPath(srcPath));
+            return underlaingFileSystem.GetEntryByEncFsPath(srcPath) is IUnixDirectoryEntry;
         }
 
         IUnixFileEntry GetFile(EncFSPath path) {
@@ -193,8 +190,11 @@ namespace EncFSFileProvider.UnixFileSystem {
             if (parentPathInfoEncFS == null) {
                 parentPathInfoEncFS = GetFileInfoForce(srcPath.ParentPath);
             }
+            if (parentPathInfoEncFS == null) {
+                return null;
+            }
             // This blocks on the async call. The parent is cast to a directory entry, so it fails
-            // if the parent path names a file or was not found.
+            // if the parent path names a file.
             var unixFileSystemEntry = underlaingFileSystem.GetEntryByNameAsync((IUnixDirectoryEntry)parentPathInfoEncFS.UnixFileSystemEntry, srcPath.LastComponent, CancellationToken.None).Result;
             if (unixFileSystemEntry == null) {
                 return null;
@@ -231,13 +231,15 @@ namespace EncFSFileProvider.UnixFileSystem {
 
         /// <summary>
         /// Looks up the source parent, the source and the destination parent before moving
-        /// anything. Neither path's cache entry is updated afterwards.
+        /// anything. Both paths' cache entries are dropped afterwards.
         /// </summary>
         public void Move(EncFSPath srcPath, EncFSPath dstPath) {
             var srcParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath.ParentPath);
             var src = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath);
             var dstParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(dstPath.ParentPath);
             var result = underlaingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
+            FileSystemPathInfoRemoveFromCache(srcPath);
+            FileSystemPathInfoRemoveFromCache(dstPath);
         }
 
         public void Delete(EncFSPath srcPath) {
@@ -281,21 +283,23 @@ namespace EncFSFileProvider.UnixFileSystem {
         }
 
         /// <summary>
-        /// Works only on local disk paths. If the destination file is missing, it is created empty
-        /// before being overwritten by the copy.
+        /// Works on the underlying file system. If the destination file is missing, it is created
+        /// empty before being overwritten by the copy.
         /// </summary>
         public void Copy(EncFSPath srcFilePath, EncFSPath dstFilePath) {
             var srcPath = GetFullPath(srcFilePath);
             var dstPath = GetFullPath(dstFilePath);
-            if (Directory.Exists(srcPath))
+            if (IsDirectory(srcFilePath))
                 throw new IOException($"Source file '{srcPath}' is a directory!");
-            if (!File.Exists(srcPath))
+            if (!Exists(srcFilePath))
                 throw new FileNotFoundException($"Source file '{srcPath}' doesn't exist!");
-            if (Directory.Exists(dstPath))
+            if (IsDirectory(dstFilePath))
                 throw new IOException($"Destination file '{dstPath} is a directory!");
-            if (!File.Exists(dstPath))
-                File.Create(dstPath).Close();
-            File.Copy(srcPath, dstPath, true);
+            if (!Exists(dstFilePath))
+                CreateFile(dstFilePath);
+            using (var input = OpenInputStream(srcFilePath))
+            using (var output = OpenOutputStream(dstFilePath))
+                input.CopyTo(output);
         }
 
         public Stream OpenInputStream(EncFSPath srcFilePath) {
@@ -326,6 +330,7 @@ namespace EncFSFileProvider.UnixFileSystem {
                         var result = underlaingFileSystem.ReplaceAsync(file, fs, CancellationToken.None).Result;
                     }
                 }
+                File.Delete(tempFileName);
                 // Refreshes the cached entry so that later lookups see the new size and write
                 // time.
                 GetFileInfoForce(dstFilePath);
@@ -354,9 +359,10 @@ namespace EncFSFileProvider.UnixFileSystem {
     public static class Extender {
         public static IUnixFileSystemEntry GetEntryByEncFsPath(this IUnixFileSystem underlaingFileSystem, EncFSPath path) {
             // Each path level makes one recursive lookup, so resolving "a/b/c" asks for "a", then
-            // "b", then "c". A missing middle level ends up with a null parent being passed down.
+            // "b", then "c". A missing middle level gives null.
             if (path == EncFSPath.Root) return underlaingFileSystem.Root;
             var parent = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(path.ParentPath);
+            if (parent == null) return null;
             var file = underlaingFileSystem.GetEntryByNameAsync(parent, path.LastComponent, CancellationToken.None).Result;
             return file;
         }

@@ -18,9 +18,9 @@ namespace SharpFileSystem.GoogleDrive
             // The root has no parent, so asking for one throws.
             if (uri.IsRoot()) throw new ApplicationException();
             var uriBuilder = new UriBuilder(uri);
-            // The trailing slash is trimmed, but the cut index comes from the untrimmed path; for
-            // "/a/b" the cut is at 2 and the result is "/a".
-            uriBuilder.Path = uriBuilder.Path.TrimEnd('/').Remove(uriBuilder.Path.LastIndexOf("/"));
+            // The trailing slash is trimmed first, so "/a/b" and "/a/b/" both give "/a".
+            var trimmed = uriBuilder.Path.TrimEnd('/');
+            uriBuilder.Path = trimmed.Remove(trimmed.LastIndexOf("/"));
             return uriBuilder.Uri;
         }
         public static Uri Append(this Uri uri, string name)

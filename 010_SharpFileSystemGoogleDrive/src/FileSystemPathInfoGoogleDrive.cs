@@ -61,8 +61,7 @@ namespace SharpFileSystem.GoogleDrive
 
         public DateTime? LastWriteTimeUtc
         {
-            // Reports the creation time, not the modification time.
-            get { return File.CreatedTime; }
+            get { return File.ModifiedTime; }
         }
 
         public long? Length

@@ -5,6 +5,7 @@ namespace SharpFileSystem.GoogleDrive
     using Google.Apis.Drive.v3;
     using Google.Apis.Drive.v3.Data;
     using Google.Apis.Services;
+    using Google.Apis.Upload;
     using Google.Apis.Util.Store;
     using global::Google.Apis.Drive.v3;
     using SharpFileSystem;
@@ -154,6 +155,9 @@ namespace SharpFileSystem.GoogleDrive
 
                 Action afterCloseEvent = () => 
                  {
+                     // A file of that name already on Drive gets the new content, so the name
+                     // stays unique.
+                     var existingId = ExistsReal(path) ? FileSystemPathInfoCached(path).File.Id : null;
                      // The placeholder is cached before the upload, so lookups made during the
                      // upload find the path.
                      FileSystemPathInfoAddToCache(path, info);
@@ -161,7 +165,7 @@ namespace SharpFileSystem.GoogleDrive
                      {
                          using (var stream = new FileStream(tempFileName, FileMode.Open))
                          {
-                             var upload = service.Files.Create(newFileTemplate, stream, FileMimeType)
+                             var upload = (existingId == null ? (ResumableUpload)service.Files.Create(newFileTemplate, stream, FileMimeType) : service.Files.Update(new File(), existingId, stream, FileMimeType))
                                  .Upload();
                              if (upload.Status != Google.Apis.Upload.UploadStatus.Completed)
                              {
@@ -198,7 +202,7 @@ namespace SharpFileSystem.GoogleDrive
                          System.IO.File.Delete(tempFileName);
                      }
                  };
-                var afterCloseWriteStream = new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), afterCloseEvent);
+                var afterCloseWriteStream = new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), () => { lock (lockObj) afterCloseEvent(); });
                 return afterCloseWriteStream;
             }
         }
@@ -216,8 +220,7 @@ namespace SharpFileSystem.GoogleDrive
             {
                 try
                 {
-                    var fileToDelete = FileSystemPathInfoCached(path);
-                    // Throws if the path is not cached, since the Id comes only from the cache.
+                    var fileToDelete = GetInfo1(path, null, null);
                     service.Files.Delete(fileToDelete.File.Id).Execute();
                     FileSystemPathInfoRemoveFromCache(path);
                 }
@@ -342,11 +345,17 @@ namespace SharpFileSystem.GoogleDrive
 
                 FilesResource.ListRequest listRequest = service.Files.List();
                 listRequest.Q = string.Format("'{0}' in parents and trashed=false", pathInfo.File.Id);
-                // Only one page is read; the nextPageToken is requested but never followed.
+                // Every page is read, following nextPageToken.
                 listRequest.PageSize = null;
                 listRequest.Fields = "files(id,kind,mimeType,name,size,createdTime,modifiedTime),kind,nextPageToken";
 
-                var items = listRequest.Execute().Files;
+                var items = new List<File>();
+                do
+                {
+                    var page = listRequest.Execute();
+                    items.AddRange(page.Files ?? new List<File>());
+                    listRequest.PageToken = page.NextPageToken;
+                } while (listRequest.PageToken != null);
 
                 List<IFileSystemPath> result = new List<IFileSystemPath>();
                 if (items != null && items.Count > 0)
@@ -359,9 +368,8 @@ namespace SharpFileSystem.GoogleDrive
                             var info = item.CreateFileSystemPathInfo(accountUri,  itemPath);
 
                             result.Add(info.FileSystemPath);
-                            // Dictionary.Add throws on a duplicate key, so two Drive entries with
-                            // the same name in one folder make the listing fail.
-                            entities.Add(itemPath.ToString().TrimEnd('/'), info);
+                            // Of two Drive entries with the same name in one folder, the last is kept.
+                            entities[itemPath.ToString().TrimEnd('/')] = info;
 
                         }
                         catch (Exception ex)
@@ -560,9 +568,7 @@ namespace SharpFileSystem.GoogleDrive
         {
             lock (lockObj)
             {
-                // Needs a cached entry for the path, such as one left by GetInfo or a folder
-                // listing.
-                var resultFile = service.Files.Get(FileSystemPathInfoCached(path).File.Id);
+                var resultFile = service.Files.Get(GetInfo1(path, null, false).File.Id);
                 resultFile.Fields = "id,md5Checksum,mimeType,name,size,webContentLink,viewersCanCopyContent,writersCanShare";
                 File templateEmpty = resultFile.Execute();
                 templateEmpty.ViewersCanCopyContent = true;
@@ -613,6 +619,7 @@ namespace SharpFileSystem.GoogleDrive
                     }
                     // Check cache
                     FileSystemPathInfoAddToCache(realUri, fileInfo1);
+                    var existingId = fileInfo1 != null && fileInfo1.Exists ? fileInfo1.File.Id : null;
                     if (!ExistsReal(realUri.ParentPath()))
                     {
                         CreateDirectoryReal(realUri.ParentPath());
@@ -629,8 +636,8 @@ namespace SharpFileSystem.GoogleDrive
                     try
                     {
                         var fileInfo = new FileInfo(fn);
-                        // An empty temp file is created as metadata only, with no upload.
-                        if (fileInfo.Length == 0)
+                        // An empty new file is created as metadata only, with no upload.
+                        if (fileInfo.Length == 0 && existingId == null)
                         {
                             var resultFile = service.Files.Create(fileInfo1.File).Execute();
                             var fileInfo2 = resultFile.CreateFileSystemPathInfo( accountUri,  realUri);
@@ -641,12 +648,12 @@ namespace SharpFileSystem.GoogleDrive
                         {
                             using (var stream1 = new FileStream(fn, FileMode.Open))
                             {
-                                // Each write creates a new Drive file; an earlier file with the
-                                // same name is not replaced.
-                                var request = service.Files.Create(fileInfo1.File, stream1, FileMimeType);
-                                // The upload status is not checked here, so the poll below runs
-                                // even after a failed upload.
-                                request.Upload();
+                                // An earlier file with the same name gets the new content.
+                                var request = existingId == null ? (ResumableUpload)service.Files.Create(fileInfo1.File, stream1, FileMimeType) : service.Files.Update(new File(), existingId, stream1, FileMimeType);
+                                if (request.Upload().Status != Google.Apis.Upload.UploadStatus.Completed)
+                                {
+                                    throw new ApplicationException("Error #89345763489");
+                                }
 
 
                                 while (true)
@@ -680,7 +687,7 @@ namespace SharpFileSystem.GoogleDrive
 
                 };
 
-                var fileStream = new AfterCloseWriteStream(() => new FileStream(fn, FileMode.Create), afterCloseEvent);
+                var fileStream = new AfterCloseWriteStream(() => new FileStream(fn, FileMode.Create), () => { lock (lockObj) afterCloseEvent(); });
                 return fileStream;
             }
         }

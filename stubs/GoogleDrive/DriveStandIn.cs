@@ -1,6 +1,7 @@
 // Stand-in for Google Drive (v3) and its sign-in, which can't be had here: about, files list
-// (a parent's children, or a child by name), create (metadata or resumable upload), get with a
-// content link, download and delete. Files live in memory, one tree per account.
+// (a parent's children, or a child by name, in pages), create (metadata or resumable upload),
+// update of the content (resumable upload), get with a content link, download and delete. Files
+// live in memory, one tree per account.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -121,8 +122,14 @@ namespace GoogleDriveStandIn
                 var parent = unescape(match.Groups[1].Value);
                 var name = match.Groups[2].Success ? unescape(match.Groups[2].Value) : null;
                 var found = files.Values.Where(f => f.Owner == User(context) && f.Parent == parent && (name == null || f.Name == name))
-                    .OrderBy(f => f.Name, StringComparer.Ordinal).Select(f => (JsonNode)Json(f, context));
-                return Results.Json(new JsonObject { ["kind"] = "drive#fileList", ["files"] = new JsonArray(found.ToArray()) });
+                    .OrderBy(f => f.Name, StringComparer.Ordinal).Select(f => (JsonNode)Json(f, context)).ToList();
+                // Drive's pages hold 100 files unless pageSize asks otherwise; the token is the next offset.
+                var size = int.TryParse(context.Request.Query["pageSize"], out var pageSize) ? pageSize : 100;
+                var from = int.TryParse(context.Request.Query["pageToken"], out var pageToken) ? pageToken : 0;
+                var list = new JsonObject { ["kind"] = "drive#fileList", ["files"] = new JsonArray(found.Skip(from).Take(size).ToArray()) };
+                if (from + size < found.Count)
+                    list["nextPageToken"] = (from + size).ToString();
+                return Results.Json(list);
             });
 
             app.MapPost("/drive/v3/files", async (HttpContext context) =>
@@ -154,14 +161,25 @@ namespace GoogleDriveStandIn
             });
 
             // A resumable upload: the metadata opens a session, whose address takes the bytes.
+            IResult Session(HttpContext context, DriveFile file)
+            {
+                var uploadId = Guid.NewGuid().ToString("N");
+                uploads[uploadId] = new Upload { File = file };
+                context.Response.Headers.Location = $"{context.Request.Scheme}://{context.Request.Host}/upload/drive/v3/files?uploadType=resumable&upload_id={uploadId}";
+                return Results.Ok();
+            }
+
             app.MapPost("/upload/drive/v3/files", async (HttpContext context) =>
             {
                 var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
-                var upload = new Upload { File = FromMetadata(body.Length == 0 ? null : JsonNode.Parse(body), User(context)) };
-                var uploadId = Guid.NewGuid().ToString("N");
-                uploads[uploadId] = upload;
-                context.Response.Headers.Location = $"{context.Request.Scheme}://{context.Request.Host}/upload/drive/v3/files?uploadType=resumable&upload_id={uploadId}";
-                return Results.Ok();
+                return Session(context, FromMetadata(body.Length == 0 ? null : JsonNode.Parse(body), User(context)));
+            });
+
+            // An update keeps the file, its name and place, and takes new content.
+            app.MapMethods("/upload/drive/v3/files/{id}", new[] { "PATCH" }, (HttpContext context, string id) =>
+            {
+                var file = Find(id, User(context));
+                return file == null ? Results.NotFound() : Session(context, file);
             });
 
             app.MapPut("/upload/drive/v3/files", async (HttpContext context) =>
@@ -178,6 +196,7 @@ namespace GoogleDriveStandIn
                 }
                 uploads.TryRemove(context.Request.Query["upload_id"].ToString(), out _);
                 upload.File.Content = upload.Data.ToArray();
+                upload.File.Modified = DateTime.UtcNow;
                 files[upload.File.Id] = upload.File;
                 return Results.Json(Json(upload.File, context));
             });

@@ -119,17 +119,19 @@ namespace EncFSBrowser.DataObjects
                 throw new IOException("File already exists");
             }
 
-            EncFSFile newEncFile = _fileInfo.Volume.CreateFile(encPath);
-            using (FileStream reader = new FileStream(sourcePath, FileMode.Open))
+            // The source is opened for reading before the entry is made, so a source that can't be
+            // opened leaves no entry behind.
+            using (FileStream reader = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
             {
+                EncFSFile newEncFile = _fileInfo.Volume.CreateFile(encPath);
                 // The plain length is passed up front, before any bytes are written.
                 using (EncFSOutputStream stream = newEncFile.OpenOutputStream(reader.Length))
                 {
                     stream.WriteStream(reader);
                 }
-            }
 
-            return new EncryptedFile(newEncFile);
+                return new EncryptedFile(newEncFile);
+            }
         }
     }
 }

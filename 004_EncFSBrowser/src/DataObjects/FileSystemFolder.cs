@@ -209,16 +209,16 @@ namespace EncFSBrowser.DataObjects
                     throw new IOException("File already exists");
                 }
 
-                EncFSFile newEncFile = _encFSVolume.CreateFile(encPath);
-                using (FileStream reader = new FileStream(sourcePath, FileMode.Open))
+                using (FileStream reader = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
                 {
+                    EncFSFile newEncFile = _encFSVolume.CreateFile(encPath);
                     using (EncFSOutputStream stream = newEncFile.OpenOutputStream(reader.Length))
                     {
                         stream.WriteStream(reader);
                     }
-                }
 
-                return new EncryptedFile(newEncFile);
+                    return new EncryptedFile(newEncFile);
+                }
             }
 
             FileInfo newFile = new FileInfo(System.IO.Path.Combine(Directory.FullName, targetName));

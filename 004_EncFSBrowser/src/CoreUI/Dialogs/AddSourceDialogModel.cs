@@ -488,6 +488,9 @@ namespace EncFSBrowser.CoreUI.Dialogs
             {
                 int    port = int.Parse(SftpPort);
                 SftpClient client = new SftpClient(new ConnectionInfo(SftpHost, port, SftpUser, new AuthenticationMethod[] { new PasswordAuthenticationMethod(SftpUser, SftpPassword.Password) }));
+                // The server's host key is trusted only once the user has compared its fingerprint.
+                string host = SftpHost;
+                client.HostKeyReceived += (sender, e) => e.CanTrust = MessageBox.Show("The SFTP server " + host + " presents this " + e.HostKeyName + " host key:\nSHA256:" + e.FingerPrintSHA256 + "\n\nTrust it and connect?", "Host key", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
                 SftpFileSystem sharpFileSystem = new SftpFileSystem(client, SftpRemotePath, true);
                 return new Output { Folder = new SharpFileSystemFolder(sharpFileSystem, FileSystemPath.Root, "sftp://" + SftpUser + "@" + SftpHost + ":" + SftpPort + SftpRemotePath + " (#FS)", ExternalEncFS ? ExternalEncFSLocalPath : null), Disposable = sharpFileSystem };
             }
@@ -495,7 +498,15 @@ namespace EncFSBrowser.CoreUI.Dialogs
             {
                 int    port = int.Parse(FtpPort);
                 FtpClient client = new FtpClient { Port = port, Host = FtpHost, Credentials = new NetworkCredential(FtpUser, FtpPassword.Password) };
-                client.Connect();
+                try
+                {
+                    client.Connect();
+                }
+                catch
+                {
+                    client.Dispose();
+                    throw;
+                }
                 FtpFileSystem sharpFileSystem = new FtpFileSystem(client, FtpRemotePath, true);
                 return new Output { Folder = new SharpFileSystemFolder(sharpFileSystem, FileSystemPath.Root, "ftp://" + FtpUser + "@" + FtpHost + ":" + FtpPort + FtpRemotePath + " (#FS)", ExternalEncFS ? ExternalEncFSLocalPath : null), Disposable = sharpFileSystem };
             }

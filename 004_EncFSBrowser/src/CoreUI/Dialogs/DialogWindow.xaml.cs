@@ -34,6 +34,7 @@ namespace EncFSBrowser.CoreUI.Dialogs
                 p => ExecuteOk());
             _btnCancel.Command = new DelegateCommand(p => ExecuteCancel());
             Loaded += WindowLoaded;
+            Closed += (sender, e) => UnregisterViewModel(_viewModel);
             DataContext = this;
         }
 
