@@ -27,7 +27,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             }
         }
 
-        readonly IUnixFileSystem underlaingFileSystem;
+        readonly IUnixFileSystem underlyingFileSystem;
 
         /// <summary>
         /// Keyed first by parent path text, with the empty string standing for the root's parent,
@@ -95,8 +95,8 @@ namespace EncFSFileProvider.UnixFileSystem {
             FileSystemPathInfoAddToCache(fileSystemPath, null);
         }
 
-        public EncFSFileProviderUnixFileSystem(IUnixFileSystem underlaingFileSystem) {
-            this.underlaingFileSystem = underlaingFileSystem;
+        public EncFSFileProviderUnixFileSystem(IUnixFileSystem underlyingFileSystem) {
+            this.underlyingFileSystem = underlyingFileSystem;
         }
 
         public void Init(EncFSVolume volume) {
@@ -144,12 +144,12 @@ namespace EncFSFileProvider.UnixFileSystem {
         }
 
         public bool IsDirectory(EncFSPath srcPath) {
-            return underlaingFileSystem.GetEntryByEncFsPath(srcPath) is IUnixDirectoryEntry;
+            return underlyingFileSystem.GetEntryByEncFsPath(srcPath) is IUnixDirectoryEntry;
         }
 
         IUnixFileEntry GetFile(EncFSPath path) {
             var str = GetFullPath(path);
-            return (IUnixFileEntry)underlaingFileSystem.GetEntryByEncFsPath(path);
+            return (IUnixFileEntry)underlyingFileSystem.GetEntryByEncFsPath(path);
         }
 
         [UsedImplicitly]
@@ -158,7 +158,7 @@ namespace EncFSFileProvider.UnixFileSystem {
         }
 
         public bool Exists(EncFSPath srcPath) {
-            return underlaingFileSystem.GetEntryByEncFsPath(srcPath) != null;
+            return underlyingFileSystem.GetEntryByEncFsPath(srcPath) != null;
         }
 
         public IEncFSFileInfo GetFileInfo(EncFSPath srcPath) {
@@ -174,7 +174,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             var encfsPathInfo = new EncFSFileInfo(EncFSPath.Root, true, DateTime.Now, 0);
             return new EncFSFileInfoEncFSFileProviderUnixFileSystem {
                 EncFSFileInfo = encfsPathInfo,
-                UnixFileSystemEntry = underlaingFileSystem.Root,
+                UnixFileSystemEntry = underlyingFileSystem.Root,
             };
         }
         /// <summary>
@@ -195,7 +195,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             }
             // This blocks on the async call. The parent is cast to a directory entry, so it fails
             // if the parent path names a file.
-            var unixFileSystemEntry = underlaingFileSystem.GetEntryByNameAsync((IUnixDirectoryEntry)parentPathInfoEncFS.UnixFileSystemEntry, srcPath.LastComponent, CancellationToken.None).Result;
+            var unixFileSystemEntry = underlyingFileSystem.GetEntryByNameAsync((IUnixDirectoryEntry)parentPathInfoEncFS.UnixFileSystemEntry, srcPath.LastComponent, CancellationToken.None).Result;
             if (unixFileSystemEntry == null) {
                 return null;
             }
@@ -218,7 +218,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             }
             // The listed children are not added to the cache, so later lookups of them still go to
             // the underlying file system.
-            var files = underlaingFileSystem.GetEntriesAsync((IUnixDirectoryEntry)dir.UnixFileSystemEntry, CancellationToken.None).Result;
+            var files = underlyingFileSystem.GetEntriesAsync((IUnixDirectoryEntry)dir.UnixFileSystemEntry, CancellationToken.None).Result;
             var list = new List<IEncFSFileInfo>();
             var encfsFiles = files.Select(file => new EncFSFileInfoEncFSFileProviderUnixFileSystem {
                 UnixFileSystemEntry = file,
@@ -237,7 +237,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             var srcParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath.ParentPath);
             var src = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath);
             var dstParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(dstPath.ParentPath);
-            var result = underlaingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
+            var result = underlyingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
             FileSystemPathInfoRemoveFromCache(srcPath);
             FileSystemPathInfoRemoveFromCache(dstPath);
         }
@@ -247,13 +247,13 @@ namespace EncFSFileProvider.UnixFileSystem {
             
             // The entry is unlinked first and only then dropped from the cache, so a failed unlink
             // leaves the cached entry in place.
-            underlaingFileSystem.UnlinkAsync(fileInfo.UnixFileSystemEntry, CancellationToken.None).Wait();
+            underlyingFileSystem.UnlinkAsync(fileInfo.UnixFileSystemEntry, CancellationToken.None).Wait();
             FileSystemPathInfoRemoveFromCache(srcPath);
         }
 
         public void CreateDirectory(EncFSPath dirPath) {
-            var newDir = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(dirPath.ParentPath);
-            var result = underlaingFileSystem.CreateDirectoryAsync(newDir, dirPath.LastComponent, CancellationToken.None).Result;
+            var newDir = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(dirPath.ParentPath);
+            var result = underlyingFileSystem.CreateDirectoryAsync(newDir, dirPath.LastComponent, CancellationToken.None).Result;
         }
 
         public IEncFSFileInfo CreateFile(EncFSPath dstFilePath) {
@@ -264,15 +264,15 @@ namespace EncFSFileProvider.UnixFileSystem {
             }
             var file = GetFile(dstFilePath);
             try {
-                var parent = underlaingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
+                var parent = underlyingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
                 IUnixFileSystemEntry entry;
                 using (var stream = new MemoryStream()) {
                     // Creates the file empty from a zero-length stream; the content is written
                     // later through OpenOutputStream.
-                    underlaingFileSystem.CreateAsync((IUnixDirectoryEntry)parent, dstFilePath.LastComponent, stream, CancellationToken.None).Wait();
+                    underlyingFileSystem.CreateAsync((IUnixDirectoryEntry)parent, dstFilePath.LastComponent, stream, CancellationToken.None).Wait();
                 }
 
-                entry = underlaingFileSystem.GetEntryByEncFsPath(dstFilePath);
+                entry = underlyingFileSystem.GetEntryByEncFsPath(dstFilePath);
                 
                 // This assumes the new entry reports a write time. The returned info carries no
                 // underlying entry and is not cached.
@@ -303,8 +303,8 @@ namespace EncFSFileProvider.UnixFileSystem {
         }
 
         public Stream OpenInputStream(EncFSPath srcFilePath) {
-            var fileEntry = (IUnixFileEntry)underlaingFileSystem.GetEntryByEncFsPath(srcFilePath);
-            return underlaingFileSystem.OpenReadAsync(fileEntry, 0L, CancellationToken.None).Result;
+            var fileEntry = (IUnixFileEntry)underlyingFileSystem.GetEntryByEncFsPath(srcFilePath);
+            return underlyingFileSystem.OpenReadAsync(fileEntry, 0L, CancellationToken.None).Result;
         }
 
         [UsedImplicitly]
@@ -319,15 +319,15 @@ namespace EncFSFileProvider.UnixFileSystem {
         public Stream OpenOutputStream(EncFSPath dstFilePath, long outputLength) {
             var tempFileName = Path.GetTempFileName();
             Action a = () => {
-                var parent = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
-                var file = (IUnixFileEntry)underlaingFileSystem.GetEntryByEncFsPath(dstFilePath);
+                var parent = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
+                var file = (IUnixFileEntry)underlyingFileSystem.GetEntryByEncFsPath(dstFilePath);
                 using (var fs = new FileInfo(tempFileName).OpenRead()) {
                     // A missing target is created under its parent, and an existing one has its
                     // content replaced.
                     if (file == null) {
-                        var tempResult = underlaingFileSystem.CreateAsync(parent, dstFilePath.LastComponent, fs, CancellationToken.None).Result;
+                        var tempResult = underlyingFileSystem.CreateAsync(parent, dstFilePath.LastComponent, fs, CancellationToken.None).Result;
                     } else {
-                        var result = underlaingFileSystem.ReplaceAsync(file, fs, CancellationToken.None).Result;
+                        var result = underlyingFileSystem.ReplaceAsync(file, fs, CancellationToken.None).Result;
                     }
                 }
                 File.Delete(tempFileName);
@@ -357,13 +357,13 @@ namespace EncFSFileProvider.UnixFileSystem {
     }
 
     public static class Extender {
-        public static IUnixFileSystemEntry GetEntryByEncFsPath(this IUnixFileSystem underlaingFileSystem, EncFSPath path) {
+        public static IUnixFileSystemEntry GetEntryByEncFsPath(this IUnixFileSystem underlyingFileSystem, EncFSPath path) {
             // Each path level makes one recursive lookup, so resolving "a/b/c" asks for "a", then
             // "b", then "c". A missing middle level gives null.
-            if (path == EncFSPath.Root) return underlaingFileSystem.Root;
-            var parent = (IUnixDirectoryEntry)underlaingFileSystem.GetEntryByEncFsPath(path.ParentPath);
+            if (path == EncFSPath.Root) return underlyingFileSystem.Root;
+            var parent = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(path.ParentPath);
             if (parent == null) return null;
-            var file = underlaingFileSystem.GetEntryByNameAsync(parent, path.LastComponent, CancellationToken.None).Result;
+            var file = underlyingFileSystem.GetEntryByNameAsync(parent, path.LastComponent, CancellationToken.None).Result;
             return file;
         }
     }

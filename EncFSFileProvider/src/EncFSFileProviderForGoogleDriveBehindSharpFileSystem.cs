@@ -15,12 +15,12 @@ namespace EncFSFileProvider
     public class EncFSFileProviderForGoogleDriveBehindSharpFileSystem : IEncFSFileProvider, IFilenameEncryptionStrategyProvider, IDisposable
     {
         /// <summary>
-        /// The numeric suffix gives the stack position: 0 is the drive account, 1 the Unix adapter
-        /// and 2 the EncFS provider that every call is forwarded to.
+        /// The stack of layers: the drive account, the Unix adapter over it, and the EncFS provider
+        /// over the adapter, which every call is forwarded to.
         /// </summary>
-        readonly IFileSystem underlayingFileSystem0;
-        readonly IUnixFileSystem underlayingFileSystem1;
-        readonly IEncFSFileProvider underlayingFileSystem2;
+        readonly IFileSystem driveFileSystem;
+        readonly IUnixFileSystem unixFileSystem;
+        readonly IEncFSFileProvider encFSFileProvider;
 
         /// <summary>
         /// Initializes a new instance of the EncFSFileProviderForGoogleDriveBehindSharpFileSystem class.
@@ -34,11 +34,11 @@ namespace EncFSFileProvider
             // The layers are built bottom-up: the drive account as a SharpFileSystem, then the
             // Unix adapter over it, then the EncFS provider over the adapter. Each constructor
             // needs the layer below it, so the order cannot change.
-            this.underlayingFileSystem0 = new GDriveFileSystem(accountUri);
+            this.driveFileSystem = new GDriveFileSystem(accountUri);
             // The adapter gets the drive file system instance that this class also holds and
             // disposes directly.
-            this.underlayingFileSystem1 = new UnixFileSystemForSharpFileSystemAdapter(true, this.underlayingFileSystem0);
-            this.underlayingFileSystem2 = new EncFSFileProvider.UnixFileSystem.EncFSFileProviderUnixFileSystem(this.underlayingFileSystem1);
+            this.unixFileSystem = new UnixFileSystemForSharpFileSystemAdapter(true, this.driveFileSystem);
+            this.encFSFileProvider = new EncFSFileProvider.UnixFileSystem.EncFSFileProviderUnixFileSystem(this.unixFileSystem);
         }
 
         /// <summary>
@@ -48,39 +48,39 @@ namespace EncFSFileProvider
         /// </summary>
         public void Dispose()
         {
-            ((IDisposable)this.underlayingFileSystem2).Dispose();
-            ((IDisposable)this.underlayingFileSystem1).Dispose();
-            ((IDisposable)this.underlayingFileSystem0).Dispose();
+            ((IDisposable)this.encFSFileProvider).Dispose();
+            ((IDisposable)this.unixFileSystem).Dispose();
+            ((IDisposable)this.driveFileSystem).Dispose();
         }
 
         public void Copy(EncFSPath srcFilePath, EncFSPath dstFilePath)
         {
-            this.underlayingFileSystem2.Copy(srcFilePath, dstFilePath);
+            this.encFSFileProvider.Copy(srcFilePath, dstFilePath);
         }
 
         public void CreateDirectory(EncFSPath dirPath)
         {
-            this.underlayingFileSystem2.CreateDirectory(dirPath);
+            this.encFSFileProvider.CreateDirectory(dirPath);
         }
 
         public IEncFSFileInfo CreateFile(EncFSPath dstFilePath)
         {
-            return this.underlayingFileSystem2.CreateFile(dstFilePath);
+            return this.encFSFileProvider.CreateFile(dstFilePath);
         }
 
         public void Delete(EncFSPath srcPath)
         {
-            this.underlayingFileSystem2.Delete(srcPath);
+            this.encFSFileProvider.Delete(srcPath);
         }
 
         public bool Exists(EncFSPath srcPath)
         {
-            return this.underlayingFileSystem2.Exists(srcPath);
+            return this.encFSFileProvider.Exists(srcPath);
         }
 
         public IEncFSFileInfo GetFileInfo(EncFSPath srcPath)
         {
-            return this.underlayingFileSystem2.GetFileInfo(srcPath);
+            return this.encFSFileProvider.GetFileInfo(srcPath);
         }
 
         public IFilenameDecryptionStrategy GetFilenameDecryptionStrategy(
@@ -91,19 +91,19 @@ namespace EncFSFileProvider
             // IFilenameEncryptionStrategyProvider; it throws InvalidCastException otherwise. Name
             // encryption is delegated so that the names stored in the drive account match the
             // names the provider itself produces.
-            return ((IFilenameEncryptionStrategyProvider)this.underlayingFileSystem2).GetFilenameDecryptionStrategy(volume, volumePath);
+            return ((IFilenameEncryptionStrategyProvider)this.encFSFileProvider).GetFilenameDecryptionStrategy(volume, volumePath);
         }
 
         public IFilenameEncryptionStrategy GetFilenameEncryptionStrategy(
             EncFSVolumeInfo volume,
             EncFSPath volumePath)
         {
-            return ((IFilenameEncryptionStrategyProvider)this.underlayingFileSystem2).GetFilenameEncryptionStrategy(volume, volumePath);
+            return ((IFilenameEncryptionStrategyProvider)this.encFSFileProvider).GetFilenameEncryptionStrategy(volume, volumePath);
         }
 
         public string GetFullPath(EncFSPath srcPath)
         {
-            return this.underlayingFileSystem2.GetFullPath(srcPath);
+            return this.encFSFileProvider.GetFullPath(srcPath);
         }
 
         /// <summary>
@@ -112,32 +112,32 @@ namespace EncFSFileProvider
         /// </summary>
         public void Init(EncFSVolume volume)
         {
-            this.underlayingFileSystem2.Init(volume);
+            this.encFSFileProvider.Init(volume);
         }
 
         public bool IsDirectory(EncFSPath srcPath)
         {
-            return this.underlayingFileSystem2.IsDirectory(srcPath);
+            return this.encFSFileProvider.IsDirectory(srcPath);
         }
 
         public List<IEncFSFileInfo> ListFiles(EncFSPath dirPath)
         {
-            return this.underlayingFileSystem2.ListFiles(dirPath);
+            return this.encFSFileProvider.ListFiles(dirPath);
         }
 
         public void Move(EncFSPath srcPath, EncFSPath dstPath)
         {
-            this.underlayingFileSystem2.Move(srcPath, dstPath);
+            this.encFSFileProvider.Move(srcPath, dstPath);
         }
 
         public Stream OpenInputStream(EncFSPath srcFilePath)
         {
-            return this.underlayingFileSystem2.OpenInputStream(srcFilePath);
+            return this.encFSFileProvider.OpenInputStream(srcFilePath);
         }
 
         public Stream OpenOutputStream(EncFSPath dstFilePath, long outputLength)
         {
-            return this.underlayingFileSystem2.OpenOutputStream(dstFilePath, outputLength);
+            return this.encFSFileProvider.OpenOutputStream(dstFilePath, outputLength);
         }
     }
 }

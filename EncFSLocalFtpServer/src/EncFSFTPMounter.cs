@@ -140,8 +140,8 @@ namespace EncFSLocalFtpServer
             EncFSPath configPath = EncFSPath.Root.Append(Uri.UnescapeDataString(configuri.Segments.Last()));
 
             //the volume's files come from the volume uri, the settings from the folder of the config uri
-            IEncFSFileProvider underlaingFSEncFSProvider = OpenProvider(buildervolume.Uri);
-            IEncFSFileProvider configFSEncFSProvider = builderparent.Uri == buildervolume.Uri ? underlaingFSEncFSProvider : OpenProvider(builderparent.Uri);
+            IEncFSFileProvider underlyingFSEncFSProvider = OpenProvider(buildervolume.Uri);
+            IEncFSFileProvider configFSEncFSProvider = builderparent.Uri == buildervolume.Uri ? underlyingFSEncFSProvider : OpenProvider(builderparent.Uri);
 
             //select EncFSVolume
             EncFSVolumeBuilder.PasswordBuilder encFSVolumeBuilderObj;
@@ -155,7 +155,7 @@ namespace EncFSLocalFtpServer
                         OnEncFSConfigLoaded(this, new EncFSConfigLoadedEventArgs() { Config = config });
                     }
                     encFSVolumeBuilderObj = new EncFSVolumeBuilder()
-                            .WithFileProvider(()=>underlaingFSEncFSProvider)
+                            .WithFileProvider(()=>underlyingFSEncFSProvider)
                             .WithConfig(config)
                             .WithPassword(password);
                     encFSVolumeBuilderObj.WriteVolumeConfig(configFSEncFSProvider.OpenOutputStream(configPath, 0));
@@ -177,7 +177,7 @@ namespace EncFSLocalFtpServer
                     OnEncFSConfigLoaded(this, new EncFSConfigLoadedEventArgs() { Config = config });
                 }
                 encFSVolumeBuilderObj = new EncFSVolumeBuilder()
-                            .WithFileProvider(() => underlaingFSEncFSProvider)
+                            .WithFileProvider(() => underlyingFSEncFSProvider)
                             .WithConfig(config)
                             .WithPassword(password);
             }
@@ -203,29 +203,29 @@ namespace EncFSLocalFtpServer
         /// </summary>
         private IEncFSFileProvider OpenProvider(Uri folderuri)
         {
-            IEncFSFileProvider underlaingFSEncFSProvider;
+            IEncFSFileProvider underlyingFSEncFSProvider;
 
             //select file system provider
             if (folderuri.Scheme == "file")
             {
-                underlaingFSEncFSProvider = new EncFSLocalFileProvider(new DirectoryInfo(folderuri.LocalPath));
-                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+                underlyingFSEncFSProvider = new EncFSLocalFileProvider(new DirectoryInfo(folderuri.LocalPath));
+                FileSystems.Push((IDisposable)underlyingFSEncFSProvider);
             }
             else if (folderuri.Scheme == "gdrive")
             {
-                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(folderuri);
-                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+                underlyingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(folderuri);
+                FileSystems.Push((IDisposable)underlyingFSEncFSProvider);
             }
             else if (folderuri.Scheme == "gdrive2")
             {
-                underlaingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(folderuri);
-                FileSystems.Push((IDisposable)underlaingFSEncFSProvider);
+                underlyingFSEncFSProvider = new EncFSFileProviderForGoogleDriveBehindSharpFileSystem(folderuri);
+                FileSystems.Push((IDisposable)underlyingFSEncFSProvider);
             }
             else
             {
                 throw new NotImplementedException();
             }
-            return underlaingFSEncFSProvider;
+            return underlyingFSEncFSProvider;
         }
 
         protected virtual void StartFtpServer(IFileSystemClassFactory fileSystemProvider)
