@@ -49,7 +49,7 @@ namespace EncFSFileProvider.UnixFileSystem {
                     string withoutSlash;
                     if (fileSystemPath.ToString().EndsWith("/")) {
                         withSlash = fileSystemPath.ToString();
-                        withoutSlash = withSlash.Remove(withSlash.ToString().Length - 1, 1);
+                        withoutSlash = withSlash.Remove(withSlash.Length - 1, 1);
 
                     } else {
                         withoutSlash = fileSystemPath.ToString();
@@ -148,7 +148,6 @@ namespace EncFSFileProvider.UnixFileSystem {
         }
 
         IUnixFileEntry GetFile(EncFSPath path) {
-            var str = GetFullPath(path);
             return (IUnixFileEntry)underlyingFileSystem.GetEntryByEncFsPath(path);
         }
 
@@ -168,7 +167,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             }
             return cached;
         }
-        public EncFSFileInfoEncFSFileProviderUnixFileSystem GetRootFileInfo2() {
+        public EncFSFileInfoEncFSFileProviderUnixFileSystem GetRootFileInfo() {
             // The root is built here and never looked up, because it has no parent to search in.
             // Its time is the local current time and its size is 0.
             var encfsPathInfo = new EncFSFileInfo(EncFSPath.Root, true, DateTime.Now, 0);
@@ -184,7 +183,7 @@ namespace EncFSFileProvider.UnixFileSystem {
         /// </summary>
         public EncFSFileInfoEncFSFileProviderUnixFileSystem GetFileInfoForce(EncFSPath srcPath) {
             if (srcPath.IsRoot) {
-                return GetRootFileInfo2();
+                return GetRootFileInfo();
             }
             var parentPathInfoEncFS = FileSystemPathInfoCached(srcPath.ParentPath);
             if (parentPathInfoEncFS == null) {
@@ -237,7 +236,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             var srcParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath.ParentPath);
             var src = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(srcPath);
             var dstParent = (EncFSFileInfoEncFSFileProviderUnixFileSystem)GetFileInfo(dstPath.ParentPath);
-            var result = underlyingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Result;
+            underlyingFileSystem.MoveAsync((IUnixDirectoryEntry)srcParent.UnixFileSystemEntry, src.UnixFileSystemEntry, (IUnixDirectoryEntry)dstParent.UnixFileSystemEntry, dstPath.LastComponent, CancellationToken.None).Wait();
             FileSystemPathInfoRemoveFromCache(srcPath);
             FileSystemPathInfoRemoveFromCache(dstPath);
         }
@@ -252,8 +251,8 @@ namespace EncFSFileProvider.UnixFileSystem {
         }
 
         public void CreateDirectory(EncFSPath dirPath) {
-            var newDir = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(dirPath.ParentPath);
-            var result = underlyingFileSystem.CreateDirectoryAsync(newDir, dirPath.LastComponent, CancellationToken.None).Result;
+            var parent = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(dirPath.ParentPath);
+            underlyingFileSystem.CreateDirectoryAsync(parent, dirPath.LastComponent, CancellationToken.None).Wait();
         }
 
         public IEncFSFileInfo CreateFile(EncFSPath dstFilePath) {
@@ -318,16 +317,16 @@ namespace EncFSFileProvider.UnixFileSystem {
         /// </summary>
         public Stream OpenOutputStream(EncFSPath dstFilePath, long outputLength) {
             var tempFileName = Path.GetTempFileName();
-            Action a = () => {
+            Action upload = () => {
                 var parent = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(dstFilePath.ParentPath);
                 var file = (IUnixFileEntry)underlyingFileSystem.GetEntryByEncFsPath(dstFilePath);
                 using (var fs = new FileInfo(tempFileName).OpenRead()) {
                     // A missing target is created under its parent, and an existing one has its
                     // content replaced.
                     if (file == null) {
-                        var tempResult = underlyingFileSystem.CreateAsync(parent, dstFilePath.LastComponent, fs, CancellationToken.None).Result;
+                        underlyingFileSystem.CreateAsync(parent, dstFilePath.LastComponent, fs, CancellationToken.None).Wait();
                     } else {
-                        var result = underlyingFileSystem.ReplaceAsync(file, fs, CancellationToken.None).Result;
+                        underlyingFileSystem.ReplaceAsync(file, fs, CancellationToken.None).Wait();
                     }
                 }
                 File.Delete(tempFileName);
@@ -335,7 +334,7 @@ namespace EncFSFileProvider.UnixFileSystem {
                 // time.
                 GetFileInfoForce(dstFilePath);
             };
-            return new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), a);
+            return new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), upload);
         }
 
         private EncFSFileInfoEncFSFileProviderUnixFileSystem ConvertFileToFileInfo(EncFSPath srcPath, FileInfo fi) {
@@ -363,8 +362,7 @@ namespace EncFSFileProvider.UnixFileSystem {
             if (path == EncFSPath.Root) return underlyingFileSystem.Root;
             var parent = (IUnixDirectoryEntry)underlyingFileSystem.GetEntryByEncFsPath(path.ParentPath);
             if (parent == null) return null;
-            var file = underlyingFileSystem.GetEntryByNameAsync(parent, path.LastComponent, CancellationToken.None).Result;
-            return file;
+            return underlyingFileSystem.GetEntryByNameAsync(parent, path.LastComponent, CancellationToken.None).Result;
         }
     }
 }
