@@ -13,7 +13,7 @@ namespace SharpFileSystem.GoogleDrive
         {
             try
             {
-                return ((IFileSystemPathInfo)GetInfo1(path, null, false)).Exists;
+                return GetInfoReal(path, null, false).Exists;
             }
             catch (FileNotFoundException)
             {

@@ -7,7 +7,6 @@ namespace SharpFileSystem.GoogleDrive
     using Google.Apis.Services;
     using Google.Apis.Upload;
     using Google.Apis.Util.Store;
-    using global::Google.Apis.Drive.v3;
     using SharpFileSystem;
     using System;
     using System.Collections.Generic;
@@ -179,7 +178,7 @@ namespace SharpFileSystem.GoogleDrive
                              // checking 
                              try
                              {
-                                 GetInfoForce1(path, false);
+                                 GetInfoForceReal(path, false);
                                  break;
                              }
                              catch (FileNotFoundException)
@@ -202,8 +201,7 @@ namespace SharpFileSystem.GoogleDrive
                          System.IO.File.Delete(tempFileName);
                      }
                  };
-                var afterCloseWriteStream = new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), () => { lock (lockObj) afterCloseEvent(); });
-                return afterCloseWriteStream;
+                return new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), () => { lock (lockObj) afterCloseEvent(); });
             }
         }
 
@@ -220,7 +218,7 @@ namespace SharpFileSystem.GoogleDrive
             {
                 try
                 {
-                    var fileToDelete = GetInfo1(path, null, null);
+                    var fileToDelete = GetInfoReal(path, null, null);
                     service.Files.Delete(fileToDelete.File.Id).Execute();
                     FileSystemPathInfoRemoveFromCache(path);
                 }
@@ -244,19 +242,19 @@ namespace SharpFileSystem.GoogleDrive
             {
                 // Keys must be built the same way as in FileSystemPathInfoAddToCache, or lookups
                 // miss.
-                var path1 = fileSystemPath.IsRoot() ? FileSystemPath.Root.Path : fileSystemPath.ToString();
-                var path2 = fileSystemPath.IsRoot() ? string.Empty : fileSystemPath.ParentPath().ToString();
+                var key = fileSystemPath.IsRoot() ? FileSystemPath.Root.Path : fileSystemPath.ToString();
+                var parentKey = fileSystemPath.IsRoot() ? string.Empty : fileSystemPath.ParentPath().ToString();
 
-                path1 = path1.TrimEnd('/');
+                key = key.TrimEnd('/');
                 // Only whitespace is trimmed from the parent key, not '/'.
-                path2 = path2.TrimEnd();
+                parentKey = parentKey.TrimEnd();
 
-                if (cache.ContainsKey(path2))
+                if (cache.ContainsKey(parentKey))
                 {
-                    var dictionary = cache[path2];
-                    if (dictionary.ContainsKey(path1))
+                    var dictionary = cache[parentKey];
+                    if (dictionary.ContainsKey(key))
                     {
-                        return dictionary[path1];
+                        return dictionary[key];
                     }
                 }
                 // Null means "not cached", not "does not exist".
@@ -273,32 +271,32 @@ namespace SharpFileSystem.GoogleDrive
 
         private void FileSystemPathInfoAddToCache(Uri fileSystemPath, FileSystemPathInfoGoogleDrive fileSystemPathInfo)
         {
-            var path1 = fileSystemPath.IsRoot() ? FileSystemPath.Root.Path : fileSystemPath.ToString();
-            var path2 = fileSystemPath.IsRoot() ? string.Empty : fileSystemPath.ParentPath().ToString();
+            var key = fileSystemPath.IsRoot() ? FileSystemPath.Root.Path : fileSystemPath.ToString();
+            var parentKey = fileSystemPath.IsRoot() ? string.Empty : fileSystemPath.ParentPath().ToString();
 
-            path1 = path1.TrimEnd('/');
-            path2 = path2.TrimEnd();
+            key = key.TrimEnd('/');
+            parentKey = parentKey.TrimEnd();
 
-            if (!cache.ContainsKey(path2))
+            if (!cache.ContainsKey(parentKey))
             {
-                cache.Add(path2, new Dictionary<string, FileSystemPathInfoGoogleDrive>());
+                cache.Add(parentKey, new Dictionary<string, FileSystemPathInfoGoogleDrive>());
             }
-            Dictionary<string, FileSystemPathInfoGoogleDrive> dictionary = cache[path2];
-            if (dictionary.ContainsKey(path1))
+            Dictionary<string, FileSystemPathInfoGoogleDrive> dictionary = cache[parentKey];
+            if (dictionary.ContainsKey(key))
             {
-                dictionary.Remove(path1);
+                dictionary.Remove(key);
             }
             // Passing null removes the entry and also drops any cached listing stored under that
             // path.
             if (fileSystemPathInfo != null)
             {
-                dictionary.Add(path1, fileSystemPathInfo);
+                dictionary.Add(key, fileSystemPathInfo);
             }
             else
             {
-                if (cache.ContainsKey(path1))
+                if (cache.ContainsKey(key))
                 {
-                    cache.Remove(path1);
+                    cache.Remove(key);
                 }
             }
         }
@@ -328,7 +326,7 @@ namespace SharpFileSystem.GoogleDrive
                         // Throws KeyNotFoundException if the parent listing is cached but has no
                         // entry for this path.
                         var parentInfo = cache[path.ParentPath().ToString()][path.ToString()];
-                        if (!((IFileSystemPathInfo)parentInfo).Exists)
+                        if (!parentInfo.Exists)
                         {
                             return new List<IFileSystemPath>();
                         }
@@ -341,7 +339,7 @@ namespace SharpFileSystem.GoogleDrive
                 }
                 Dictionary<string, FileSystemPathInfoGoogleDrive> entities = cache[path.ToString()];
 
-                FileSystemPathInfoGoogleDrive pathInfo = GetInfo1(path, null, true);
+                FileSystemPathInfoGoogleDrive pathInfo = GetInfoReal(path, null, true);
 
                 FilesResource.ListRequest listRequest = service.Files.List();
                 listRequest.Q = string.Format("'{0}' in parents and trashed=false", pathInfo.File.Id);
@@ -385,11 +383,11 @@ namespace SharpFileSystem.GoogleDrive
 
         private FileSystemPathInfoGoogleDrive CreateRootFileSystemPathInfo()
         {
-            string AboutPath = "";
-            if (cache.ContainsKey(AboutPath))
+            string rootParentKey = "";
+            if (cache.ContainsKey(rootParentKey))
             {
                 // Single() expects exactly one entry under the empty key.
-                return cache[AboutPath].Values.Single();
+                return cache[rootParentKey].Values.Single();
             }
             else
             {
@@ -436,12 +434,12 @@ namespace SharpFileSystem.GoogleDrive
             var realPath = RealPath(path);
             // The caller's path kind is passed on, so a missing entry can be turned into a
             // placeholder of the right kind.
-            var result = GetInfo1(realPath, exists, path.IsDirectory);
-            logger.Trace("GetInfo " + path + "  exists = " + ((IFileSystemPathInfo)result).Exists.ToString());
+            var result = GetInfoReal(realPath, exists, path.IsDirectory);
+            logger.Trace("GetInfo " + path + "  exists = " + result.Exists.ToString());
             return result;
         }
 
-        private FileSystemPathInfoGoogleDrive GetInfo1( Uri  realPath, bool? exists, bool? isDirectory)
+        private FileSystemPathInfoGoogleDrive GetInfoReal( Uri  realPath, bool? exists, bool? isDirectory)
         {
 
             FileSystemPathInfoGoogleDrive result;
@@ -460,7 +458,7 @@ namespace SharpFileSystem.GoogleDrive
                     }
                     else
                     {
-                        result = GetInfoForce1(realPath, isDirectory);
+                        result = GetInfoForceReal(realPath, isDirectory);
                     }
                 }
             }
@@ -470,10 +468,10 @@ namespace SharpFileSystem.GoogleDrive
         public FileSystemPathInfoGoogleDrive GetInfoForce(IFileSystemPath path)
         {
             var realPath = RealPath(path);
-            return GetInfoForce1(realPath, path.IsDirectory);
+            return GetInfoForceReal(realPath, path.IsDirectory);
         }
 
-        private FileSystemPathInfoGoogleDrive GetInfoForce1(Uri realPath, bool? isDirectory)
+        private FileSystemPathInfoGoogleDrive GetInfoForceReal(Uri realPath, bool? isDirectory)
         {
             if (realPath.IsRoot())
             {
@@ -483,7 +481,7 @@ namespace SharpFileSystem.GoogleDrive
             var parentInfo = FileSystemPathInfoCached(realPath.ParentPath());
             if (parentInfo == null)
             {
-                parentInfo = GetInfo1(realPath.ParentPath(), null, true);
+                parentInfo = GetInfoReal(realPath.ParentPath(), null, true);
             }
 
             if (parentInfo == null)
@@ -558,9 +556,9 @@ namespace SharpFileSystem.GoogleDrive
         }
 
 
-        public Stream OpenFileRead(IFileSystemPath path1)
+        public Stream OpenFileRead(IFileSystemPath path)
         {
-            var realUri = RealPath(path1);
+            var realUri = RealPath(path);
             return OpenFileReadReal(realUri);
         }
 
@@ -568,7 +566,7 @@ namespace SharpFileSystem.GoogleDrive
         {
             lock (lockObj)
             {
-                var resultFile = service.Files.Get(GetInfo1(path, null, false).File.Id);
+                var resultFile = service.Files.Get(GetInfoReal(path, null, false).File.Id);
                 resultFile.Fields = "id,md5Checksum,mimeType,name,size,webContentLink,viewersCanCopyContent,writersCanShare";
                 File templateEmpty = resultFile.Execute();
                 templateEmpty.ViewersCanCopyContent = true;
@@ -579,9 +577,7 @@ namespace SharpFileSystem.GoogleDrive
                 {
                     // Downloads through the content link with the service's authorised HttpClient;
                     // Wait blocks while the static lock is held.
-                    var task = service.HttpClient.GetStreamAsync(templateEmpty.WebContentLink);
-                    task.Wait();
-                    return task.Result;
+                    return service.HttpClient.GetStreamAsync(templateEmpty.WebContentLink).Result;
                 }
                 catch (Exception ex)
                 {
@@ -602,24 +598,24 @@ namespace SharpFileSystem.GoogleDrive
         {
             lock (lockObj)
             {
-                var fn = Path.GetTempFileName();
+                var tempFileName = Path.GetTempFileName();
 
                 Action afterCloseEvent = () =>
                 {
-                    // Prepair fileInfo             
-                    FileSystemPathInfoGoogleDrive fileInfo1 = null;
+                    // Prepare pathInfo
+                    FileSystemPathInfoGoogleDrive pathInfo = null;
                     try
                     {
                         // Looks up the existing entry so the cache is refreshed; a missing file is
                         // not an error here.
-                        fileInfo1 = GetInfo1(realUri, null,  false);
+                        pathInfo = GetInfoReal(realUri, null,  false);
                     }
                     catch (System.IO.FileNotFoundException)
                     {
                     }
                     // Check cache
-                    FileSystemPathInfoAddToCache(realUri, fileInfo1);
-                    var existingId = fileInfo1 != null && fileInfo1.Exists ? fileInfo1.File.Id : null;
+                    FileSystemPathInfoAddToCache(realUri, pathInfo);
+                    var existingId = pathInfo != null && pathInfo.Exists ? pathInfo.File.Id : null;
                     if (!ExistsReal(realUri.ParentPath()))
                     {
                         CreateDirectoryReal(realUri.ParentPath());
@@ -631,25 +627,25 @@ namespace SharpFileSystem.GoogleDrive
                     fileTemplate.MimeType = FileMimeType;
                     fileTemplate.Parents = new List<string>();
                     fileTemplate.Parents.Add(parentInfo.File.Id);
-                    fileInfo1 = fileTemplate.CreateFileSystemPathInfo(accountUri, realUri);
+                    pathInfo = fileTemplate.CreateFileSystemPathInfo(accountUri, realUri);
 
                     try
                     {
-                        var fileInfo = new FileInfo(fn);
+                        var fileInfo = new FileInfo(tempFileName);
                         // An empty new file is created as metadata only, with no upload.
                         if (fileInfo.Length == 0 && existingId == null)
                         {
-                            var resultFile = service.Files.Create(fileInfo1.File).Execute();
-                            var fileInfo2 = resultFile.CreateFileSystemPathInfo( accountUri,  realUri);
+                            var resultFile = service.Files.Create(pathInfo.File).Execute();
+                            var createdInfo = resultFile.CreateFileSystemPathInfo( accountUri,  realUri);
 
-                            FileSystemPathInfoAddToCache(realUri, fileInfo2);
+                            FileSystemPathInfoAddToCache(realUri, createdInfo);
                         }
                         else
                         {
-                            using (var stream1 = new FileStream(fn, FileMode.Open))
+                            using (var stream = new FileStream(tempFileName, FileMode.Open))
                             {
                                 // An earlier file with the same name gets the new content.
-                                var request = existingId == null ? (ResumableUpload)service.Files.Create(fileInfo1.File, stream1, FileMimeType) : service.Files.Update(new File(), existingId, stream1, FileMimeType);
+                                var request = existingId == null ? (ResumableUpload)service.Files.Create(pathInfo.File, stream, FileMimeType) : service.Files.Update(new File(), existingId, stream, FileMimeType);
                                 if (request.Upload().Status != Google.Apis.Upload.UploadStatus.Completed)
                                 {
                                     throw new ApplicationException("Error #89345763489");
@@ -662,7 +658,7 @@ namespace SharpFileSystem.GoogleDrive
                                     // checking 
                                     try
                                     {
-                                        fileInfo1 = GetInfoForce1(realUri,  false);
+                                        pathInfo = GetInfoForceReal(realUri,  false);
                                         break;
                                     }
                                     catch (System.IO.FileNotFoundException)
@@ -682,13 +678,12 @@ namespace SharpFileSystem.GoogleDrive
                     }
                     finally
                     {
-                        System.IO.File.Delete(fn);
+                        System.IO.File.Delete(tempFileName);
                     }
 
                 };
 
-                var fileStream = new AfterCloseWriteStream(() => new FileStream(fn, FileMode.Create), () => { lock (lockObj) afterCloseEvent(); });
-                return fileStream;
+                return new AfterCloseWriteStream(() => new FileStream(tempFileName, FileMode.Create), () => { lock (lockObj) afterCloseEvent(); });
             }
         }
 
