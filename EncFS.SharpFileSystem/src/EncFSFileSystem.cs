@@ -77,8 +77,8 @@ namespace EncFS.SharpFileSystem
         /// </summary>
         public IFilenameEncryptionStrategy GetFilenameEncryptionStrategy(EncFSVolumeInfo volume, EncFSPath volumePath)
         {
-            EncFSFilenameEncryptionAlgorithm fea = volume.Config.FilenameAlgorithm;
-            switch(fea.KnownFilenameEncryptionAlgorithm)
+            EncFSFilenameEncryptionAlgorithm algorithm = volume.Config.FilenameAlgorithm;
+            switch(algorithm.KnownFilenameEncryptionAlgorithm)
             {
                 case EncFSKnownFilenameEncryptionAlgorithm.NullFilenameEncryptionAlgorithm:
                     return new NullFilenameEncryptionStrategy(volume, volumePath);
@@ -89,14 +89,14 @@ namespace EncFS.SharpFileSystem
                 case EncFSKnownFilenameEncryptionAlgorithm.StreamFilenameEncryptionAlgorithm:
                     return new StreamFilenameEncryptionStrategy(volume, volumePath);
                 default:
-                    throw new InvalidOperationException("Not implemented:" + fea);
+                    throw new InvalidOperationException("Not implemented:" + algorithm);
             }
         }
 
         public IFilenameDecryptionStrategy GetFilenameDecryptionStrategy(EncFSVolumeInfo volume, EncFSPath volumePath)
         {
-            EncFSFilenameEncryptionAlgorithm fea = volume.Config.FilenameAlgorithm;
-            switch (fea.KnownFilenameEncryptionAlgorithm)
+            EncFSFilenameEncryptionAlgorithm algorithm = volume.Config.FilenameAlgorithm;
+            switch (algorithm.KnownFilenameEncryptionAlgorithm)
             {
                 case EncFSKnownFilenameEncryptionAlgorithm.NullFilenameEncryptionAlgorithm:
                     return new NullFilenameDecryptionStrategy(volume, volumePath);
@@ -107,7 +107,7 @@ namespace EncFS.SharpFileSystem
                 case EncFSKnownFilenameEncryptionAlgorithm.StreamFilenameEncryptionAlgorithm:
                     return new StreamFilenameDecryptionStrategy(volume, volumePath);
                 default:
-                    throw new InvalidOperationException("Not implemented: " + fea);
+                    throw new InvalidOperationException("Not implemented: " + algorithm);
             }
         }
 
@@ -194,7 +194,6 @@ namespace EncFS.SharpFileSystem
 
             var underlyingInfo = m_underlying.GetInfo(encryptedPath, exists);
 
-            IFileSystemPath userPath;
             // The root is left alone, since trimming its separator would leave an empty path.
             if (path.Path != "/")
             {
@@ -213,9 +212,8 @@ namespace EncFS.SharpFileSystem
                         path = FileSystemPath.Parse(path.Path + FileSystemPath.DirectorySeparator);
                 }
             }
-            userPath = path;
 
-            FileSystemPathInfo pathInfo = new FileSystemPathInfo(userPath, underlyingInfo.Properties);
+            FileSystemPathInfo pathInfo = new FileSystemPathInfo(path, underlyingInfo.Properties);
 
             // The stored length counts encrypted bytes, so it is converted to the plaintext
             // length. When the underlying layer reports no length, that property is left unset.
@@ -238,7 +236,7 @@ namespace EncFS.SharpFileSystem
             return pathInfo;
         }
 
-        private void MakeRoomFor(IDictionary<string, object> iDictionary, string keyFormat)
+        private void MakeRoomFor(IDictionary<string, object> properties, string keyFormat)
         {
             // Walks the slots from 9 down to 0 so that each value moves into a free slot before
             // its own slot is reused. Counting up would overwrite slot i+1 before it has been
@@ -247,10 +245,10 @@ namespace EncFS.SharpFileSystem
             {
                 string key = string.Format(keyFormat, i.ToString(CultureInfo.InvariantCulture));
                 string nextKey = string.Format(keyFormat, (i + 1).ToString(CultureInfo.InvariantCulture));
-                if (iDictionary.ContainsKey(key))
+                if (properties.ContainsKey(key))
                 {
-                    iDictionary[nextKey] = iDictionary[key];
-                    iDictionary.Remove(key);
+                    properties[nextKey] = properties[key];
+                    properties.Remove(key);
                 }
             }
         }
@@ -276,19 +274,17 @@ namespace EncFS.SharpFileSystem
 
         private IFileSystemPath EncryptPath(IFileSystemPath path)
         {
-            IFileSystemPath result;
             var volumePath = EncFSCrypto.EncodePath(m_volumeInfo, EncFSPathForFileSystemPath(path), this);
             // The encoded path may lose its trailing separator. It is put back so the underlying
             // file system still treats the path as a directory. The root is kept as is.
             if (path.IsDirectory && volumePath != EncFSPath.Root && !volumePath.ToString().EndsWith("/"))
             { // exported volume path must be directory
-                result = FileSystemPath.Parse(volumePath.ToString() + "/");
+                return FileSystemPath.Parse(volumePath.ToString() + "/");
             }
             else
             {
-                result = FileSystemPath.Parse(volumePath.ToString());
+                return FileSystemPath.Parse(volumePath.ToString());
             }
-            return result;
         }
     }
 }
