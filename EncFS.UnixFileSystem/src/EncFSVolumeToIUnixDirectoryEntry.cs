@@ -7,9 +7,9 @@ using FubarDev.FtpServer.FileSystem.Generic;
 namespace EncFS.UnixFileSystem
 {
     public class EncFSVolumeToIUnixDirectoryEntry : IUnixDirectoryEntry {
-        public EncFSVolumeToIUnixDirectoryEntry(EncFSVolumeToIUnixFileSystem fileSystem, EncFSPath dirInfo, bool isRoot) {
+        public EncFSVolumeToIUnixDirectoryEntry(EncFSVolumeToIUnixFileSystem fileSystem, EncFSPath path, bool isRoot) {
             FileSystem = fileSystem;
-            Info = fileSystem.Volume.GetFile(dirInfo);
+            Info = fileSystem.Volume.GetFile(path);
 
             var accessMode = new GenericAccessMode(true, true, true);
             Permissions = new GenericUnixPermissions(accessMode, accessMode, accessMode);

@@ -6,9 +6,9 @@ using FubarDev.FtpServer.FileSystem.Generic;
 namespace EncFS.UnixFileSystem
 {
     public class EncFSVolumeToIUnixFileEntry : IUnixFileEntry {
-        public EncFSVolumeToIUnixFileEntry(EncFSVolumeToIUnixFileSystem fileSystem, EncFSPath info) {
+        public EncFSVolumeToIUnixFileEntry(EncFSVolumeToIUnixFileSystem fileSystem, EncFSPath path) {
             FileSystem = fileSystem;
-            Info = fileSystem.Volume.GetFile(info);
+            Info = fileSystem.Volume.GetFile(path);
             LastWriteTime = new DateTimeOffset(Info.LastModifiedUtc);
             CreatedTime = new DateTimeOffset(Info.LastModifiedUtc);
             var accessMode = new GenericAccessMode(true, true, true);

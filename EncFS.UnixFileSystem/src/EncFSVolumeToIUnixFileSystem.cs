@@ -60,11 +60,9 @@ namespace EncFS.UnixFileSystem {
             var directory = (EncFSVolumeToIUnixDirectoryEntry)directoryEntry;
             foreach (var file in Volume.ListFilesForPath(directory.Info.Path)) {
                 if (file.IsDirectory) {
-                    IUnixFileSystemEntry dir = new EncFSVolumeToIUnixDirectoryEntry(this, file.Path, false);
-                    entries.Add(dir);
+                    entries.Add(new EncFSVolumeToIUnixDirectoryEntry(this, file.Path, false));
                 } else {
-                    IUnixFileSystemEntry f = new EncFSVolumeToIUnixFileEntry(this, file.Path);
-                    entries.Add(f);
+                    entries.Add(new EncFSVolumeToIUnixFileEntry(this, file.Path));
                 }
             }
             return Task.FromResult((IReadOnlyList<IUnixFileSystemEntry>)entries);
@@ -77,15 +75,12 @@ namespace EncFS.UnixFileSystem {
                 return Task.FromResult(default(IUnixFileSystemEntry));
             }
             if (file.IsDirectory) {
-                var directoryResult = new EncFSVolumeToIUnixDirectoryEntry(this, file.Path, false);
-                return Task.FromResult<IUnixFileSystemEntry>(directoryResult);
+                return Task.FromResult<IUnixFileSystemEntry>(new EncFSVolumeToIUnixDirectoryEntry(this, file.Path, false));
             }
-            var fileResult = new EncFSVolumeToIUnixFileEntry(this, file.Path);
-            return Task.FromResult<IUnixFileSystemEntry>(fileResult);
+            return Task.FromResult<IUnixFileSystemEntry>(new EncFSVolumeToIUnixFileEntry(this, file.Path));
         }
 
         public async Task<IUnixFileSystemEntry> MoveAsync(IUnixDirectoryEntry parent, IUnixFileSystemEntry source, IUnixDirectoryEntry target, string fileName, CancellationToken cancellationToken) {
-            var parentDir = (EncFSVolumeToIUnixDirectoryEntry)parent;
             var pathToMove = source is EncFSVolumeToIUnixDirectoryEntry directoryEntryToMove ? directoryEntryToMove.Info.Path : ((EncFSVolumeToIUnixFileEntry)source).Info.Path;
             var targetEntry = (EncFSVolumeToIUnixDirectoryEntry)target;
             var newPath = targetEntry.Info.Path.Append(fileName);
@@ -124,11 +119,9 @@ namespace EncFS.UnixFileSystem {
             var directoryEntry = entry as EncFSVolumeToIUnixDirectoryEntry;
             var fileEntry = entry as EncFSVolumeToIUnixFileEntry;
             if (directoryEntry != null) {
-                var path = directoryEntry.Info.Path;
-                Volume.DeletePath(path, this.SupportsNonEmptyDirectoryDelete);
+                Volume.DeletePath(directoryEntry.Info.Path, SupportsNonEmptyDirectoryDelete);
             } else if (fileEntry != null) {
-                var path = fileEntry.Info.Path;
-                Volume.DeletePath(path, false);
+                Volume.DeletePath(fileEntry.Info.Path, false);
             } else { 
                 throw new ApplicationException("Error #98374562398");
             }
