@@ -109,19 +109,17 @@ namespace EncFSBrowser.DataObjects
 
         public override File CopyFrom(string sourcePath, string targetName, bool overwrite)
         {
-            var fs = _fileSystem;
-
             var targetPath = _path.AppendFile(targetName);
 
             // The existence check and the create are separate steps, so a file created in between
             // would be replaced.
-            if (!overwrite && fs.Exists(targetPath))
+            if (!overwrite && _fileSystem.Exists(targetPath))
             {
                 throw new IOException("File already exists");
             }
 
             // Writing through the volume encrypts the contents on the way in.
-            using (var targetStream = fs.CreateFile(targetPath))
+            using (var targetStream = _fileSystem.CreateFile(targetPath))
             using (var sourceStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
             {
                 targetStream.WriteStream(sourceStream);

@@ -51,13 +51,10 @@ namespace EncFSBrowser.CoreUI.Dialogs
         {
             if (IsDisposed)
                 throw new ObjectDisposedException("DialogViewModel");
-            bool? show = new DialogWindow
+            return new DialogWindow
             {
                 ViewModel = this
-            }.ShowDialog();
-            if (show != null)
-                return (bool)show;
-            return false;
+            }.ShowDialog() ?? false;
         }
 
         public virtual bool ExecuteOk()
