@@ -103,9 +103,8 @@ namespace EncFS {
             throw new Exception("AbsoluteSubpathHandling");
         }
       }
-      var startingPath = this;
       // Empty entries are dropped, so "a//b" gives the same result as "a/b".
-      return subPath.Split(new[] {'/'}, StringSplitOptions.RemoveEmptyEntries).Aggregate(startingPath, (current, component) => current.Append(component, allowBackslash, allowWalkBack));
+      return subPath.Split(new[] {'/'}, StringSplitOptions.RemoveEmptyEntries).Aggregate(this, (current, component) => current.Append(component, allowBackslash, allowWalkBack));
     }
 
     public static EncFSPath Parse(string possiblePath) {

@@ -115,7 +115,7 @@ namespace EncFS {
       if (!_fileIV.HasValue) {
         _fileIV = 0;
         if (_volume.Config.UniqueIV) {
-          var header = new byte[8];
+          var header = new byte[EncFSVolumeInfo.HeaderLength];
           var headerRead = EncFSFileCoding.ReadFully(_stored, header, header.Length);
           if (headerRead == 0) {
             return false;
@@ -202,7 +202,7 @@ namespace EncFS {
           do {
             _fileIV = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8), 0);
           } while (_fileIV == 0);
-          _stored.Write(EncFSFileCoding.EncodeHeader(_volume, _fileIV.Value, _externalIV), 0, 8);
+          _stored.Write(EncFSFileCoding.EncodeHeader(_volume, _fileIV.Value, _externalIV), 0, EncFSVolumeInfo.HeaderLength);
         }
       }
       var stored = EncFSFileCoding.EncodeBlock(_volume, _block, _blockCount, _blockIndex++, _fileIV.Value);

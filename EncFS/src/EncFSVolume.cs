@@ -137,11 +137,11 @@ namespace EncFS {
         input.CopyTo(buffer);
         stored = buffer.ToArray();
       }
-      if (stored.Length < 8) {
+      if (stored.Length < EncFSVolumeInfo.HeaderLength) {
         return;
       }
-      var fileIV = EncFSFileCoding.DecodeHeader(VolumeInfo, stored.Take(8).ToArray(), EncFSFileCoding.ExternalIV(VolumeInfo, oldPath));
-      Buffer.BlockCopy(EncFSFileCoding.EncodeHeader(VolumeInfo, fileIV, EncFSFileCoding.ExternalIV(VolumeInfo, newPath)), 0, stored, 0, 8);
+      var fileIV = EncFSFileCoding.DecodeHeader(VolumeInfo, stored.Take(EncFSVolumeInfo.HeaderLength).ToArray(), EncFSFileCoding.ExternalIV(VolumeInfo, oldPath));
+      Buffer.BlockCopy(EncFSFileCoding.EncodeHeader(VolumeInfo, fileIV, EncFSFileCoding.ExternalIV(VolumeInfo, newPath)), 0, stored, 0, EncFSVolumeInfo.HeaderLength);
       using (var output = _provider.OpenOutputStream(storedPath, stored.Length)) {
         output.Write(stored, 0, stored.Length);
       }

@@ -8,7 +8,7 @@ namespace EncFS {
   /// The settings of an unlocked volume with its volume key.
   /// </summary>
   public sealed class EncFSVolumeInfo : IDisposable {
-    private const int HeaderLength = 8;
+    internal const int HeaderLength = 8;
 
     public EncFSConfig Config { get; private set; }
 
